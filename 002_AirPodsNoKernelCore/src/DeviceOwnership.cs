@@ -1,0 +1,3 @@
+namespace AirPods.NoKernel.Core;
+
+public sealed record DeviceOwnership(string DeviceId, string Basis);
