@@ -42,7 +42,8 @@ public sealed class AdvancedDriverStartupOrchestrator
                 stopwatch.ElapsedMilliseconds,
                 AdvancedDriverUserStates.ReasonDetail(elevatedReason),
                 elevatedReason,
-                unavailableStatus);
+                unavailableStatus,
+                null!);
         }
 
         var result = await _inner
@@ -101,7 +102,8 @@ public sealed class AdvancedDriverStartupOrchestrator
                 failed,
                 null,
                 false,
-                start.Message);
+                start.Message,
+                "restart DriverBridge");
         }
 
         // A bridge that started but whose pipe never answers within the timeout ends as
@@ -114,7 +116,8 @@ public sealed class AdvancedDriverStartupOrchestrator
                 status,
                 null,
                 false,
-                "DriverBridge did not respond");
+                "DriverBridge did not respond",
+                "restart DriverBridge");
         }
 
         return await _inner

@@ -49,7 +49,12 @@ public enum NoiseControlLockReason
     BridgeMissing,
     Checking,
     Disconnected,
-    WarmingUp
+    WarmingUp,
+    UnsupportedByExposure,
+    NoiseControlDisabled,
+    FirmwareTooOld,
+    DriverNotReady,
+    NoReadyBridge
 }
 
 public enum NoiseControlPhase
@@ -78,22 +83,6 @@ public enum RangeRecoverySignal
     AudioActive,
     Recoverable,
     Away
-}
-
-/// <summary>
-/// These states follow one pause-and-resume cycle. Blocked, Cooldown and UserOverride are states
-/// the cycle can sit in apart from the plain pause-and-resume path.
-/// </summary>
-public enum SmartPauseCycleState
-{
-    Idle,
-    CandidatePausePending,
-    PausedByApp,
-    ResumePending,
-    ResumeCompleted,
-    Cooldown,
-    Blocked,
-    UserOverride
 }
 
 public enum SmartPauseSignal
@@ -211,4 +200,519 @@ public enum PairingRecoveryTone
     Positive,
     Caution,
     Problem
+}
+
+public enum AapRecoveryStep
+{
+    Hold,
+    Wake,
+    RestartBridge,
+    CoolDown
+}
+
+public enum AdvancedDriverElevatedReason
+{
+    None,
+    TestModeOff,
+    DriverNotInstalled,
+    CertificateNotTrusted,
+    RebootRequired
+}
+
+public enum AdvancedDriverSetupState
+{
+    NoKernelOnly,
+    DriverPackageMissing,
+    DriverBridgeMissing,
+    RestartRequired,
+    TestModeUnknown,
+    TestModeOff,
+    DriverUnsigned,
+    CertificateNotTrusted,
+    DriverSigned,
+    DriverNotInstalled,
+    DriverInstalled,
+    DriverLoaded,
+    DriverBridgeStopped,
+    DriverBridgeStarting,
+    DriverBridgeRunning,
+    AirPodsOutputRequired,
+    AapWarmingUp,
+    AapReady,
+    Ready,
+    FallbackActive,
+    Failed
+}
+
+public enum AirPodsConnectionState
+{
+    Unknown,
+    PairedOffline,
+    LikelyConnectedToOtherDevice,
+    NontargetDevicePresent,
+    AirDevicesConnectedOutputNotActive,
+    NoCoreAudioEndpoint,
+    AudioEndpointInactive,
+    AudioTransportClosed,
+    SpatialEndpointPresentNoStereo,
+    StereoEndpointPresentInactive,
+    StereoEndpointActiveNotDefault,
+    StereoOutputActive,
+    BluetoothConnectedOutputActive,
+    ReconnectInProgress,
+    Stale,
+    StaleWindowsBluetoothState
+}
+
+public enum AudienceMode
+{
+    Unspecified,
+    Listener,
+    Competitive,
+    Cinema,
+    Studio
+}
+
+public enum AudioHandoffUiResolution
+{
+    Pending,
+    Connected,
+    TimedOut
+}
+
+public enum BridgeCaseState
+{
+    Unknown,
+    Open,
+    Closed
+}
+
+public enum BridgeNoiseMode
+{
+    Unknown,
+    Off,
+    NoiseCancellation,
+    Transparency,
+    Adaptive
+}
+
+public enum BridgeWearState
+{
+    Unknown,
+    AllNotInEar,
+    OneInEar,
+    BothInEar,
+    InEar
+}
+
+public enum CapabilityState
+{
+    Unknown,
+    Available,
+    AvailableViaDriver,
+    AvailableViaFallback,
+    DriverDetectedButCommandUnavailable,
+    UnsupportedByDevice,
+    DriverMissing,
+    Blocked
+}
+
+public enum ConnectFailureGuidanceKind
+{
+    None,
+    BusyElsewhere,
+    AudioNotHandedOver
+}
+
+public enum ConnectionClickOutcome
+{
+    Start,
+    Ignore,
+    Cancel,
+    TakeOver
+}
+
+public enum ConnectionOperationAction
+{
+    ConnectToThisPc,
+    Reconnect,
+    SwitchOutput,
+    RepairAudio,
+    ReleaseToIphone,
+    StartDriverBridge,
+    StopDriverBridge,
+    RefreshDriverStatus,
+    RunConnectionDoctor
+}
+
+public enum ConnectionOperationState
+{
+    Idle,
+    Connecting,
+    Reconnecting,
+    SwitchingOutput,
+    RepairingAudio,
+    Releasing,
+    StartingDriverBridge,
+    WaitingForAirPods,
+    Cancelling,
+    Canceled,
+    Success,
+    Failed,
+    TimedOut
+}
+
+public enum ConnectionQualityState
+{
+    Unknown,
+    Healthy,
+    Suspected
+}
+
+public enum DeviceArtworkKey
+{
+    GenericHeadphones,
+    GenericEarbuds,
+    AirPods,
+    AirPodsPro,
+    AirPodsMax,
+    BeatsEarbuds,
+    BeatsOverEar,
+    BoseEarbuds,
+    BoseOverEar,
+    GalaxyBuds,
+    PixelBuds,
+    SonyEarbuds,
+    SonyOverEar
+}
+
+public enum DeviceAudioState
+{
+    Unknown,
+    Unavailable,
+    Inactive,
+    ConnectedNoAudio,
+    ActiveOtherOutput,
+    ActiveCurrentOutput
+}
+
+public enum DeviceBatteryLayout
+{
+    Unknown,
+    LeftRightCase,
+    LeftRightOnly,
+    SingleHeadphones
+}
+
+public enum DeviceBatteryTone
+{
+    Normal,
+    Low,
+    Critical
+}
+
+public enum DeviceBatteryUiState
+{
+    Unknown,
+    FreshValue,
+    StaleValue,
+    MixedValue
+}
+
+public enum DeviceDriverUiState
+{
+    Unavailable,
+    Disabled,
+    SetupRequired,
+    Starting,
+    Recovering,
+    Ready
+}
+
+public enum DeviceFamily
+{
+    Generic,
+    AirPods,
+    AirPodsPro,
+    AirPodsMax,
+    Beats,
+    Bose,
+    Google,
+    Samsung,
+    Sony
+}
+
+public enum DevicePrimaryAction
+{
+    SelectDevice,
+    Connect,
+    Disconnect,
+    RepairAudio,
+    Cancel,
+    Wait
+}
+
+public enum DeviceProfileAction
+{
+    None,
+    SwitchAudio,
+    Disconnect
+}
+
+public enum DeviceProfileStatusKind
+{
+    Neutral,
+    Positive,
+    Caution
+}
+
+public enum DeviceRowAction
+{
+    None,
+    Connect,
+    Disconnect,
+    SwitchAudio,
+    RepairAudio,
+    TryAgain,
+    SetAsCurrent,
+    ChoosePhone,
+    StartListening,
+    StopListening
+}
+
+public enum DeviceRowKind
+{
+    Headphones,
+    PhoneAudio
+}
+
+public enum DeviceRowMenuCommand
+{
+    Rename,
+    ChangeImage,
+    ResetImage,
+    DeviceDetails,
+    OpenBluetoothSettings,
+    RemoveDevice,
+    ChangePhone,
+    PhoneDetails,
+    RemovePhone
+}
+
+public enum DeviceRowTone
+{
+    Neutral,
+    Nearby,
+    Working,
+    Connected,
+    Warning,
+    Error
+}
+
+public enum DevicesPageIssueAction
+{
+    TryAgain,
+    SwitchAudio,
+    OpenSoundSettings,
+    OpenBluetoothSettings,
+    UsePcMicrophone,
+    TurnOffAirPodsMicrophone
+}
+
+public enum DriverBridgeAutoPhase
+{
+    Inactive,
+    DriverPackageNotInstalled,
+    DriverBridgeStarting,
+    AirPodsOutputNotActive,
+    SwitchingToAirPodsStereo,
+    WarmingUpAapSession,
+    AapSessionReady,
+    DriverUnavailable,
+    FallbackActive
+}
+
+public enum DriverBridgeConnectionState
+{
+    NotInstalled,
+    InstalledNotRunning,
+    IncompatibleVersion,
+    DeviceUnsupported,
+    Connected
+}
+
+public enum DriverCatalogSignatureState
+{
+    Unknown,
+    NotSigned,
+    Invalid,
+    Valid
+}
+
+public enum DriverCertificateTrustState
+{
+    Unknown,
+    NotTrusted,
+    Invalid,
+    Trusted
+}
+
+public enum EarbudWearState
+{
+    Unknown,
+    InEar,
+    OutOfEar
+}
+
+public enum EqFilterType
+{
+    Peaking,
+    LowShelf,
+    HighShelf,
+    HighPass,
+    LowPass
+}
+
+public enum EqualizerMode
+{
+    Parametric
+}
+
+public enum EvnoTixSupportLevel
+{
+    NotImplemented,
+    Read,
+    Available,
+    Controlled,
+    CurrentOnly,
+    Experimental,
+    MachineReportedExperimental,
+    Implemented,
+    StandardWindows
+}
+
+public enum FeatureKnowledge
+{
+    Unknown,
+    Supported,
+    Unsupported
+}
+
+public enum FeatureSource
+{
+    Unavailable,
+    NoKernel,
+    AdvancedDriver,
+    Fallback
+}
+
+public enum FeatureStatus
+{
+    Working,
+    Partial,
+    Experimental,
+    NeedsTesting,
+    NotAvailableWithoutDriver
+}
+
+public enum FirstRunStep
+{
+    Discover,
+    Success
+}
+
+public enum HeadphoneFeature
+{
+    StandardAudio,
+    MediaControls,
+    Microphone,
+    Battery,
+    LeftRightBattery,
+    CaseBattery,
+    WearDetection,
+    NoiseCancellation,
+    Transparency,
+    AdaptiveAudio,
+    ConversationAwareness,
+    Multipoint
+}
+
+public enum HeadphoneFeaturePresentationKind
+{
+    Unknown,
+    Available,
+    SupportedByHeadphones,
+    NotAvailable
+}
+
+public enum HeadphonesActionKind
+{
+    Connect,
+    AdoptIncomingConnection,
+    SwitchOutputAway,
+    VerifyDisconnected,
+    BlockAutoReconnect,
+    SetReleaseSuppression,
+    RunAudioRecovery,
+    ShowRepairAudio,
+    StartDriverBridgeWake,
+    StopDriverBridgeWake
+}
+
+public enum HeadphonesEventKind
+{
+    AppLaunch,
+    BleNearby,
+    UserConnect,
+    UserRelease,
+    OutputChanged,
+    AudioStale,
+    DriverStateChanged
+}
+
+public enum HeadphonesRecoveryResultState
+{
+    None
+}
+
+public enum HeadphonesUiState
+{
+    Released,
+    PreparingAirPods,
+    WarmingUpDriver,
+    Connected,
+    RepairAudio,
+    FallbackMode
+}
+
+public enum HeadphonesUserIntent
+{
+    None,
+    Connect,
+    Release
+}
+
+public enum MicrophoneRoutingAction
+{
+    None,
+    RouteToPcMicrophone
+}
+
+/// <summary>
+/// Bit values are the KTAP wire flags: version 1 payloads use the low five bits.
+/// </summary>
+[Flags]
+public enum KtapFlags : uint
+{
+    None = 0,
+    EqualizerEnabled = 1 << 0,
+    LimiterEnabled = 1 << 1,
+    VolatileOverride = 1 << 2,
+    StudioPrecision = 1 << 3,
+    PremiumLookAhead = 1 << 4,
+    Crossfeed = 1 << 5,
+    MidSideNarrow = 1 << 6,
+    TruePeakLimiter = 1 << 7,
+    Night = 1 << 8,
+    PunchLoud = 1 << 9
 }

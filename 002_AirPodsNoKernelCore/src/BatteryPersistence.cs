@@ -11,15 +11,17 @@ public static class BatteryPersistence
     {
         // Returns a copy and leaves the stored device unchanged. A part with no percent keeps its
         // old value and timestamp, so one missing earbud does not erase the last known reading.
-        var copy = device with { };
-        copy.LastBatteryLeftPercent = snapshot.Left.Percent ?? device.LastBatteryLeftPercent;
-        copy.LastBatteryRightPercent = snapshot.Right.Percent ?? device.LastBatteryRightPercent;
-        copy.LastBatteryCasePercent = snapshot.Case.Percent ?? device.LastBatteryCasePercent;
-        copy.LastBatteryLeftUtc = PartTimestamp(snapshot.Left, snapshot.UpdatedAt, nowUtc, device.LastBatteryLeftUtc ?? device.LastBatteryUtc);
-        copy.LastBatteryRightUtc = PartTimestamp(snapshot.Right, snapshot.UpdatedAt, nowUtc, device.LastBatteryRightUtc ?? device.LastBatteryUtc);
-        copy.LastBatteryCaseUtc = PartTimestamp(snapshot.Case, snapshot.UpdatedAt, nowUtc, device.LastBatteryCaseUtc ?? device.LastBatteryUtc);
-        // The overall timestamp moves only when at least one part reported a percent.
-        copy.LastBatteryUtc = HasAnyPercent(snapshot) ? nowUtc : device.LastBatteryUtc;
+        var copy = device with
+        {
+            LastBatteryLeftPercent = snapshot.Left.Percent ?? device.LastBatteryLeftPercent,
+            LastBatteryRightPercent = snapshot.Right.Percent ?? device.LastBatteryRightPercent,
+            LastBatteryCasePercent = snapshot.Case.Percent ?? device.LastBatteryCasePercent,
+            LastBatteryLeftUtc = PartTimestamp(snapshot.Left, snapshot.UpdatedAt, nowUtc, device.LastBatteryLeftUtc ?? device.LastBatteryUtc),
+            LastBatteryRightUtc = PartTimestamp(snapshot.Right, snapshot.UpdatedAt, nowUtc, device.LastBatteryRightUtc ?? device.LastBatteryUtc),
+            LastBatteryCaseUtc = PartTimestamp(snapshot.Case, snapshot.UpdatedAt, nowUtc, device.LastBatteryCaseUtc ?? device.LastBatteryUtc),
+            // The overall timestamp moves only when at least one part reported a percent.
+            LastBatteryUtc = HasAnyPercent(snapshot) ? nowUtc : device.LastBatteryUtc
+        };
         return copy;
     }
 

@@ -40,6 +40,29 @@ public static partial class BridgeInstallManifestSerializer
         }
     }
 
+    /// <summary>
+    /// Returns an empty string for a usable manifest, else the first problem found. A driver INF is
+    /// either a path to an .inf file or the bare oemNN.inf name Windows published it under.
+    /// </summary>
+    public static string Validate(BridgeInstallManifest manifest)
+    {
+        if (manifest.SchemaVersion < BridgeInstallManifest.MinimumSupportedSchemaVersion ||
+            manifest.SchemaVersion > BridgeInstallManifest.CurrentSchemaVersion)
+            return $"Install manifest schema version {manifest.SchemaVersion} is not supported.";
+        if (string.IsNullOrWhiteSpace(manifest.PackageRoot) || !Path.IsPathRooted(manifest.PackageRoot))
+            return "Install manifest has no package root.";
+        if (string.IsNullOrWhiteSpace(manifest.BridgeExecutablePath))
+            return "Install manifest has no Bridge executable.";
+        if (!DriverBridgeClient.IsProtocolCompatible(manifest.ProtocolVersion))
+            return $"Install manifest protocol version '{manifest.ProtocolVersion}' is not compatible.";
+        var inf = manifest.DriverInf.Trim();
+        if (inf.Length > 0 && (Path.GetFileName(inf) == inf
+                ? !IsPublishedInfName(inf)
+                : !inf.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)))
+            return "Install manifest driver INF is not valid.";
+        return "";
+    }
+
     private static bool IsPublishedInfName(string value)
     {
         if (string.IsNullOrWhiteSpace(value) ||

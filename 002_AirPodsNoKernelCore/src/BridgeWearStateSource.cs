@@ -146,10 +146,10 @@ public sealed partial class BridgeWearStateSource(
             // A sample that did not advance, or came from a new generation, resyncs the counters;
             // after something is published it must also show evidence from after the command or it
             // is discarded.
-            if (candidate.SampleId <= _lastSampleId || candidate.GenerationId != _lastGeneration)
+            if (candidate.SampleId <= _lastSampleId || candidate.ConnectionGeneration != _lastGeneration)
             {
                 _lastSampleId = Math.Max(_lastSampleId, candidate.SampleId);
-                _lastGeneration = candidate.GenerationId;
+                _lastGeneration = candidate.ConnectionGeneration;
                 if (_published is not null && candidate.SampleId > _publishedSampleId
                     && !WearObservationFreshness.
                         HasPostCommandEvidence(candidate, outcome.State, desired))
@@ -182,8 +182,8 @@ public sealed partial class BridgeWearStateSource(
             // Same pending candidate again: keep the running debounce instead of restarting its
             // timer.
             if (_pending is { } current
-                && current.DeviceId == candidate.DeviceId
-                && current.GenerationId == candidate.GenerationId
+                && current.DeviceKey == candidate.DeviceKey
+                && current.ConnectionGeneration == candidate.ConnectionGeneration
                 && current.DesiredPreferred == candidate.DesiredPreferred
                 && current.Evidence == candidate.Evidence
                 && current.Action == candidate.Action
@@ -266,6 +266,48 @@ public sealed partial class BridgeWearStateSource(
         _lastGeneration = "";
         // Bumped on each reset; debounces started under an older epoch never publish.
         _epoch++;
+    }
+
+    /// <summary>
+    /// Builds the observation one poll gives: a disabled poll or a missing reading is an unreliable
+    /// Unknown, stamped now; a reading is stamped when the Bridge captured it.
+    /// </summary>
+    private static WearObservation ObservationFor(string deviceId, BridgeWearResult? state, bool desired)
+    {
+        var (pair, side) = state?.State switch
+        {
+            BridgeWearState.BothInEar => (WearPairState.BothInEar, EarbudWearState.InEar),
+            BridgeWearState.AllNotInEar => (WearPairState.NoneInEar, EarbudWearState.OutOfEar),
+            BridgeWearState.OneInEar or BridgeWearState.InEar => (WearPairState.OneInEar, EarbudWearState.Unknown),
+            _ => (WearPairState.Unknown, EarbudWearState.Unknown)
+        };
+        var timestamp = state?.CapturedAtUtc ?? DateTimeOffset.UtcNow;
+        var reason = state is null ? desired ? "bridge_no_reading" : "bridge_disabled" : state.Source;
+        return new WearObservation(side, side, WearObservationSource.Bridge, desired && pair != WearPairState.Unknown,
+            deviceId, timestamp, timestamp + WearTransitionCoordinator.BridgeFreshness, reason)
+        {
+            PairState = pair,
+            ConnectionGeneration = state?.ConnectionGeneration ?? "",
+            SampleId = state?.SampleId ?? 0,
+            DesiredPreferred = desired,
+            Evidence = state?.EvidenceKind ?? "",
+            Action = desired ? DriverBridgeCommandAction.UseAndStart : DriverBridgeCommandAction.Disable,
+            Outcome = state?.State.ToString() ?? "",
+            OutcomeCode = state is null ? "" : $"{state.PrimaryState:X2}{state.SecondaryState:X2}"
+        };
+    }
+
+    /// <summary>True when this poll reports the same wear that is already published for the device.</summary>
+    private static bool MatchesDesiredObservation(
+        WearObservation? published, string deviceId, string contextKey, bool desired, BridgeWearResult? state)
+    {
+        if (published is null || published.DeviceKey != deviceId || published.DesiredPreferred != desired
+            || contextKey.Length == 0)
+        {
+            return false;
+        }
+        var current = ObservationFor(deviceId, state, desired);
+        return current.PairState == published.PairState && current.Left == published.Left && current.Right == published.Right;
     }
 
     private void RemoveDebounceTask(Task done)

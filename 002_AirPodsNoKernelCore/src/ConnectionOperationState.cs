@@ -29,6 +29,10 @@ public static class ConnectionOperationTimeouts
     /// Reconnect gets 60 s in total; a single Reconnect step may use 25 s of that.
     /// </summary>
     public static readonly TimeSpan ReconnectOperationBudget = TimeSpan.FromSeconds(60);
+    /// <summary>
+    /// How long a timed-out phase may still wind down after it is cancelled.
+    /// </summary>
+    public static readonly TimeSpan FinalCleanupGrace = TimeSpan.FromSeconds(1);
 }
 
 /// <summary>GUI-visible connection operation snapshot (display, not liveness proof).</summary>

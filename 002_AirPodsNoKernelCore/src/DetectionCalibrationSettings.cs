@@ -13,6 +13,8 @@ public sealed record DetectionCalibrationSettings(
     int SampleCount = 0,
     DateTimeOffset? UpdatedAt = null)
 {
+    public static DetectionCalibrationSettings Disabled { get; } = new();
+
     /// <summary>
     /// Returns a copy whose threshold is clamped to the supported RSSI range
     /// (-100 to -20).

@@ -24,5 +24,5 @@ public static class DeviceReleasePolicy
     /// </summary>
     public static bool IsExplicitConnect(ConnectionOperationAction action, bool background) =>
         !background
-        && action is ConnectionOperationAction.Connect or ConnectionOperationAction.SwitchAudio;
+        && action is ConnectionOperationAction.ConnectToThisPc or ConnectionOperationAction.SwitchOutput;
 }

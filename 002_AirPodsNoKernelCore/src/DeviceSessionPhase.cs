@@ -17,5 +17,8 @@ public enum DeviceSessionPhase
     Releasing,
     ConnectedNoAudio,
     SwitchingOutput,
-    RepairingAudio
+    RepairingAudio,
+    NotSelected,
+    Paired,
+    Disconnected
 }

@@ -107,7 +107,7 @@ public static class DeviceSessionStateMapper
             ConnectionOperationState.Releasing or
             ConnectionOperationState.SwitchingOutput or
             ConnectionOperationState.RepairingAudio or
-            ConnectionOperationState.StartingDriver or
+            ConnectionOperationState.StartingDriverBridge or
             ConnectionOperationState.Cancelling;
 
     /// <summary>

@@ -307,6 +307,10 @@ public sealed partial class DriverFeatureCoordinator
         return new CaseSourceOutcome(BridgeCaseState.Unknown, FeatureSource.Unavailable, false, FeatureSourceLabels.Describe(FeatureSource.Unavailable));
     }
 
+    /// <summary>A driver battery reading is usable when at least one part has a percent.</summary>
+    private static bool HasDriverBatteryValues(BridgeBatteryResult result) =>
+        result.LeftPercent is not null || result.RightPercent is not null || result.CasePercent is not null;
+
     private static BatterySnapshot ToSnapshot(BridgeBatteryResult result)
     {
         // One timestamp is shared by all three parts and the snapshot so they read as a single

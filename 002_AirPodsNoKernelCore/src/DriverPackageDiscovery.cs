@@ -111,9 +111,9 @@ public static class DriverPackageDiscovery
         return new DriverPackageInfo(
             fullRoot,
             source,
-            BridgeExecutableExists: true,
-            BridgeSysExists: File.Exists(sys),
-            TestCatalogExists: File.Exists(cat),
+            HasBridgeExe: true,
+            HasDriverSys: File.Exists(sys),
+            HasCatalog: File.Exists(cat),
             InstallJsonPath: File.Exists(ProgramDataInstallJsonPath) ? ProgramDataInstallJsonPath : null,
             InfExists: File.Exists(inf),
             TestCertificatePresent: File.Exists(cert));

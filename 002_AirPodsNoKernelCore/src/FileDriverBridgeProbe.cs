@@ -182,38 +182,43 @@ public sealed class FileDriverBridgeProbe : IDriverBridgeProbe
         // comparison is strictly greater.
         return now - updateUtc.Value.ToUniversalTime() > StatusFreshnessWindow;
     }
+}
 
-    // Private DTO — keeps System.Text.Json out of the probe interface contract.
-    private sealed class BridgeStatusDocument
-    {
-        [JsonPropertyName("installed")]
-        public bool? Installed { get; set; }
+/// <summary>
+/// The status document the Bridge writes and the probe reads; Backend is written for diagnostics.
+/// </summary>
+public sealed class BridgeStatusDocument
+{
+    [JsonPropertyName("installed")]
+    public bool? Installed { get; set; }
 
-        [JsonPropertyName("running")]
-        public bool? Running { get; set; }
+    [JsonPropertyName("running")]
+    public bool? Running { get; set; }
 
-        [JsonPropertyName("protocolVersion")]
-        public string? ProtocolVersion { get; set; }
+    [JsonPropertyName("protocolVersion")]
+    public string? ProtocolVersion { get; set; }
 
-        [JsonPropertyName("driverLoaded")]
-        public bool? DriverLoaded { get; set; }
+    [JsonPropertyName("driverLoaded")]
+    public bool? DriverLoaded { get; set; }
 
-        [JsonPropertyName("selectedDeviceSupported")]
-        public bool? SelectedDeviceSupported { get; set; }
+    [JsonPropertyName("selectedDeviceSupported")]
+    public bool? SelectedDeviceSupported { get; set; }
 
-        [JsonPropertyName("supportedDeviceIds")]
-        public string[]? SupportedDeviceIds { get; set; }
+    [JsonPropertyName("supportedDeviceIds")]
+    public string[]? SupportedDeviceIds { get; set; }
 
-        [JsonPropertyName("capabilities")]
-        public string[]? Capabilities { get; set; }
+    [JsonPropertyName("capabilities")]
+    public string[]? Capabilities { get; set; }
 
-        [JsonPropertyName("detectedCapabilities")]
-        public string[]? DetectedCapabilities { get; set; }
+    [JsonPropertyName("detectedCapabilities")]
+    public string[]? DetectedCapabilities { get; set; }
 
-        [JsonPropertyName("lastError")]
-        public string? LastError { get; set; }
+    [JsonPropertyName("lastError")]
+    public string? LastError { get; set; }
 
-        [JsonPropertyName("updatedUtc")]
-        public DateTimeOffset? UpdatedUtc { get; set; }
-    }
+    [JsonPropertyName("updatedUtc")]
+    public DateTimeOffset? UpdatedUtc { get; set; }
+
+    [JsonPropertyName("backend")]
+    public string? Backend { get; set; }
 }

@@ -87,7 +87,7 @@ public sealed class HeadphonesOrchestrator
                 [Action(HeadphonesActionKind.BlockAutoReconnect, "release_suppression", "release suppression active")],
                 "release_suppression_active",
                 FallbackUsed: false,
-                ReleaseSuppressionActive: true);
+                SuppressionActive: true);
 
         return eventKind switch
         {
@@ -172,7 +172,7 @@ public sealed class HeadphonesOrchestrator
             Success: success,
             FallbackUsed: fallbackUsed,
             FinalUiState: finalUiState,
-            Results: results);
+            ActionResults: results);
     }
 
     private HeadphonesOrchestratorDecision ConnectDecision(HeadphonesEventKind eventKind, HeadphonesStateSnapshot snapshot)
@@ -217,7 +217,7 @@ public sealed class HeadphonesOrchestrator
             actions,
             Reason: snapshot.WindowsConnected && transportReady ? "adopt_existing_connection" : "connect_requested",
             FallbackUsed: false,
-            ReleaseSuppressionActive: snapshot.ReleaseSuppressionActive);
+            SuppressionActive: snapshot.ReleaseSuppressionActive);
     }
 
     private HeadphonesOrchestratorDecision NearbyDecision(HeadphonesEventKind eventKind, HeadphonesStateSnapshot snapshot)
@@ -303,7 +303,7 @@ public sealed class HeadphonesOrchestrator
             ],
             "user_release",
             FallbackUsed: false,
-            ReleaseSuppressionActive: true);
+            SuppressionActive: true);
 
     private static HeadphonesOrchestratorDecision NoActionDecision(HeadphonesEventKind eventKind, HeadphonesStateSnapshot snapshot, string reason)
         => new(eventKind, ResolveUiState(snapshot), Array.Empty<HeadphonesActionRequest>(), reason, false, snapshot.ReleaseSuppressionActive);

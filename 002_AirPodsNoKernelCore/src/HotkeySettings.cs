@@ -16,4 +16,7 @@ public sealed record HotkeySettings(
     string ExportDiagnostics = "",
     string TogglePrivacyMode = "",
     string ToggleNotificationReader = "",
-    string SoundAbCompare = "Ctrl+Shift+B");
+    string SoundAbCompare = "Ctrl+Shift+B")
+{
+    public static HotkeySettings Default { get; } = new();
+}

@@ -16,6 +16,7 @@ public enum LiveConnectionUiState
     Reconnecting,
     Disconnecting,
     OperationFailed,
+    Unknown,
 }
 
 /// <summary>Timestamped transport evidence for one live-state evaluation.</summary>
@@ -28,7 +29,14 @@ public sealed record ConnectionLiveInputs(
     bool DefaultOutputMatch,
     DateTimeOffset DefaultOutputAsOf,
     bool WindowsBluetoothConnected,
-    DateTimeOffset WindowsBluetoothAsOf);
+    DateTimeOffset WindowsBluetoothAsOf)
+{
+    /// <summary>No evidence yet: no device selected and every reading as old as it can be.</summary>
+    public ConnectionLiveInputs()
+        : this(false, "", DateTimeOffset.MinValue, false, DateTimeOffset.MinValue, false, DateTimeOffset.MinValue, false, DateTimeOffset.MinValue)
+    {
+    }
+}
 
 /// <summary>Result of one authoritative evaluation pass.</summary>
 public sealed record ConnectionLiveResult(

@@ -1,54 +1,4 @@
 using System.Text.Json.Serialization;
-using AirPods.NoKernel.Core.Features.Appearance;
-using AirPods.NoKernel.Core.Features.Bluetooth.LowInput;
-using AirPods.NoKernel.Core.Features.DeviceIntelligence;
-using AirPods.NoKernel.Core.Features.Notifications;
-using AirPods.NoKernel.Core.Features.Notifications.ApplicationDiscovery;
-using AirPods.NoKernel.Core.Features.OutputPopup.AndroidUriSearch;
-using AirPods.NoKernel.Core.Features.OutputPopup.LowEnergyUri;
-using AirPods.NoKernel.Core.Features.OutputPopup.MagicCloudUri;
-using AirPods.NoKernel.Core.Features.OutputPopup.SmartRoutingUri;
-using AirPods.NoKernel.Core.Features.Shortcuts.ApplicationSearchUri;
-using AirPods.NoKernel.Core.Features.System;
-using AirPods.NoKernel.Core.Features.System.PowerEvents;
-using AirPods.NoKernel.Core.Features.WindowsAudio.CommunicationDevice;
-using AirPods.NoKernel.Core.Features.WindowsAudio.Device.DefaultRenderRole;
-using AirPods.NoKernel.Core.Features.WindowsAudio.Device.EndpointWatcher;
-using AirPods.NoKernel.Core.Features.WindowsAudio.Device.EnhancementMode;
-using AirPods.NoKernel.Core.Features.WindowsAudio.Device.SignalPath;
-using AirPods.NoKernel.Core.Features.WindowsAudio.HandsFree.Device;
-using AirPods.NoKernel.Core.Features.WindowsAudio.HandsFree.Service;
-using AirPods.NoKernel.Core.Infrastructure.Ble;
-using AirPods.NoKernel.Core.Infrastructure.Ble.Events;
-using AirPods.NoKernel.Core.Infrastructure.Ble.Scanning;
-using AirPods.NoKernel.Core.Infrastructure.Ble.Scanning.Models;
-using AirPods.NoKernel.Core.Infrastructure.Clock;
-using AirPods.NoKernel.Core.Infrastructure.Intelligence.Policies;
-using AirPods.NoKernel.Core.Infrastructure.Intelligence.Policies.Models;
-using AirPods.NoKernel.Core.Infrastructure.Intelligence.Ports;
-using AirPods.NoKernel.Core.Infrastructure.Persistence;
-using AirPods.NoKernel.Core.Infrastructure.Platform.CodePage;
-using AirPods.NoKernel.Core.Infrastructure.Platform.WindowsEngines;
-using AirPods.NoKernel.Core.Infrastructure.Platform.WindowsEngines.MediaPlayback;
-using AirPods.NoKernel.Core.Infrastructure.Products;
-using AirPods.NoKernel.Core.Infrastructure.Products.Catalog;
-using AirPods.NoKernel.Core.Infrastructure.Products.Registry;
-using AirPods.NoKernel.Core.Infrastructure.Remote;
-using AirPods.NoKernel.Core.Infrastructure.Remote.Peers;
-using AirPods.NoKernel.Core.Infrastructure.Remote.Protocol;
-using AirPods.NoKernel.Core.Infrastructure.Remote.Transport;
-using AirPods.NoKernel.Core.Infrastructure.Telemetry.Events;
-using AirPods.NoKernel.Core.Infrastructure.Telemetry.Logging;
-using AirPods.NoKernel.Core.Infrastructure.Telemetry.Outcomes;
-using AirPods.NoKernel.Core.Infrastructure.Telemetry.Persistence;
-using AirPods.NoKernel.Core.Infrastructure.Ui.Settings;
-using AirPods.NoKernel.Core.Infrastructure.Ui.Settings.Models;
-using AirPods.NoKernel.Core.Infrastructure.Updates;
-using AirPods.NoKernel.Core.Infrastructure.Updates.Checker;
-using AirPods.NoKernel.Core.Infrastructure.Updates.Models;
-using AirPods.NoKernel.Core.Ui.Components.ColorPicking;
-using AirPods.NoKernel.Core.Ui.Dialogs.Settings;
-using AirPods.NoKernel.Core.Ui.MainShell;
 
 namespace AirPods.NoKernel.Core;
 
@@ -243,7 +193,7 @@ public sealed record NoKernelSettings
             FirstRunExperienceVersionSeen = legacyMigration
                 ? FirstRunExperience.CurrentVersion
                 : Math.Clamp(FirstRunExperienceVersionSeen, 0, FirstRunExperience.CurrentVersion),
-            FirstRunOutcome = legacyMigration ? FirstRunExperience.OutcomeLegacyMigrated : FirstRunExperience.NormalizeOutcome(FirstRunOutcome),
+            FirstRunOutcome = legacyMigration ? FirstRunExperience.LegacyMigratedOutcome : FirstRunExperience.NormalizeOutcome(FirstRunOutcome),
             FirstRunFinishedAtUtc = legacyMigration || FirstRunExperienceVersionSeen > 0 ? FirstRunFinishedAtUtc : null,
             EnableRangeDropRecovery = enableRangeDropRecovery,
             CollectLogsAndData = consentAlreadyRecorded,

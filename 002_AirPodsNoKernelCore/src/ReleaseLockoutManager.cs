@@ -91,14 +91,14 @@ public static class ReleaseLockoutManager
         {
             _currentLockout = new AirPodsReleaseLockout(
                 Enabled: true,
-                CreatedAt: DateTimeOffset.UtcNow,
+                StartedAt: DateTimeOffset.UtcNow,
                 ExpiresAt: DateTimeOffset.UtcNow.AddSeconds(durationSeconds),
                 Reason: "ReleaseToPhone",
                 SelectedDeviceId: selectedDeviceId,
                 SuppressAutoReconnect: true,
-                SuppressBleReconnect: true,
-                SuppressHfpConnect: true,
-                SuppressDriverBridgeConnect: true);
+                SuppressTakeover: true,
+                SuppressAutoPlay: true,
+                SuppressSmartPauseResume: true);
 
             SaveLockout();
         }

@@ -21,6 +21,29 @@ public sealed record WearObservation(EarbudWearState Left, EarbudWearState Right
 
     public TimeSpan ConfirmationSpan { get; init; }
 
+    /// <summary>Whether the Bridge was asked to read wear for this sample.</summary>
+    public bool DesiredPreferred { get; init; }
+
+    public string Evidence { get; init; } = "";
+
+    public DriverBridgeCommandAction Action { get; init; }
+
+    public int Attempt { get; init; }
+
+    public string Outcome { get; init; } = "";
+
+    public string OutcomeCode { get; init; } = "";
+
+    /// <summary>
+    /// A sample agrees with the poll that produced it: same request, and for a read the same sample
+    /// and generation, never older than the newest sample already seen.
+    /// </summary>
+    public bool IsConsistentWith(bool desired, BridgeWearResult? state, long lastSampleId) =>
+        DesiredPreferred == desired && (desired
+            ? state is not null && state.SampleId == SampleId && SampleId >= lastSampleId
+                && state.ConnectionGeneration == ConnectionGeneration
+            : state is null);
+
     public bool IsFresh(DateTimeOffset now)
     {
         // Fresh only inside the closed window Timestamp..FreshUntil; a reading stamped after now
@@ -71,6 +94,16 @@ public sealed record WearObservation(EarbudWearState Left, EarbudWearState Right
             return true;
         }
     }
+}
+
+public static class WearObservationFreshness
+{
+    /// <summary>
+    /// A newer sample counts only when an ear-detection message backs it, not a repeated poll.
+    /// </summary>
+    public static bool HasPostCommandEvidence(WearObservation candidate, BridgeWearResult? state, bool desired) =>
+        desired == candidate.DesiredPreferred && state is not null && state.SampleId == candidate.SampleId
+        && state.EvidenceKind == BridgeWearResult.EarDetectionEvidence;
 }
 
 public sealed record WearTransition(SmartPauseSignal Signal, WearObservation Previous, WearObservation Current, DateTimeOffset Timestamp);

@@ -7,6 +7,22 @@ public sealed class WearTransitionCoordinator
     public static readonly TimeSpan TransitionDebounce = TimeSpan.FromMilliseconds(150);
     public static readonly TimeSpan BridgeDebounce = TimeSpan.FromMilliseconds(100);
 
+    /// <summary>
+    /// Something new to publish: a first sample, or a change of wear, reliability or request, at
+    /// most once per bridge debounce.
+    /// </summary>
+    public static bool ShouldPublish(WearObservation? published, WearObservation candidate, DateTimeOffset now, DateTimeOffset lastPublishedAt)
+    {
+        if (published is null) return true;
+        var changed = !SameWear(published, candidate) || published.Reliable != candidate.Reliable
+            || published.DesiredPreferred != candidate.DesiredPreferred;
+        return changed && now - lastPublishedAt >= BridgeDebounce;
+    }
+
+    /// <summary>Only a change between two reliable readings waits for confirmation.</summary>
+    public static bool RequiresConfirmation(WearObservation? published, WearObservation candidate) =>
+        published is { Reliable: true } && candidate.Reliable && !SameWear(published, candidate);
+
     private readonly SemaphoreSlim _gate = new(1, 1);
     private WearObservation? _baseline;
     private WearObservation? _candidate;
