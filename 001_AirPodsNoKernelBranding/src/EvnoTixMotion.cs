@@ -9,6 +9,11 @@ namespace AirPods.NoKernel.Branding;
 public readonly record struct EvnoTixCenterMotion(double Opacity, double Scale);
 
 /// <summary>
+/// Opacity, progress from the centre to the petal's place (0 to 1) and uniform scale of one petal.
+/// </summary>
+public readonly record struct EvnoTixPetalMotion(double Opacity, double RadialProgress, double Scale);
+
+/// <summary>
 /// Timing and easing for the animated bloom. All times are milliseconds from the start of a 2000 ms
 /// loop. Every value is a pure function of elapsed time, so any frame can be recomputed without
 /// keeping state.
