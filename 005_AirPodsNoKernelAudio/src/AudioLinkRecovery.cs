@@ -59,11 +59,11 @@ public sealed class WindowsAudioLinkRecoveryBackend : IAudioLinkRecoveryBackend
         => _audio.GetSnapshotAsync(settings, cancellationToken);
 
     /// <summary>
-    /// Asks the switch service to restore the original output after success, so reselecting the
-    /// earbuds does not leave them as the permanent default.
+    /// Reselects the earbuds' stereo output through the switch service, under the same advanced
+    /// output switching setting as any other switch.
     /// </summary>
     public Task<AudioOutputSwitchResult> ReselectStereoOutputAsync(NoKernelSettings settings, CancellationToken cancellationToken)
-        => _outputSwitch.SwitchToAirPodsAsync(settings, restoreOriginalAfterSuccess: true, cancellationToken);
+        => _outputSwitch.SwitchToAirPodsAsync(settings, cancellationToken: cancellationToken);
 
     public Task<bool> WakeAudioAsync(string stereoRenderId, TimeSpan duration, CancellationToken cancellationToken)
         => _wake.TryWakeAsync(stereoRenderId, cancellationToken, duration);

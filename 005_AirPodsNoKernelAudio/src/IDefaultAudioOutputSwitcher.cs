@@ -6,9 +6,10 @@ namespace AirPods.NoKernel.Audio;
 public interface IDefaultAudioOutputSwitcher
 {
     /// <summary>
-    /// Result is an attempt record, not a bool.
+    /// Result is an attempt record, not a bool. isInput makes the endpoint the default input instead.
     /// </summary>
     Task<DefaultAudioOutputSwitchAttempt> SetDefaultAsync(
         string endpointId,
+        bool isInput = false,
         CancellationToken cancellationToken = default);
 }

@@ -324,6 +324,9 @@ public sealed class ReadyAudioEffectsSetupService : IAudioEffectsSetupService
 
     public Task<AudioEffectsSetupResult> RepairAsync(string endpointId, CancellationToken cancellationToken = default) =>
         EnsureInstalledAsync(endpointId, cancellationToken);
+
+    public Task<AudioEffectsSetupResult> ResumePendingActivationAsync(string endpointId, CancellationToken cancellationToken = default) =>
+        EnsureInstalledAsync(endpointId, cancellationToken);
 }
 
 public sealed record SoundEnhancementsPayloadInspection(
@@ -356,6 +359,22 @@ public partial class SoundEnhancementsPayloadInspector
         _root = Path.GetFullPath(root ?? Path.Combine(AppContext.BaseDirectory, "sound-enhancements"));
     }
 
+    /// <summary>A payload at root, or next to the app when root is null.</summary>
+    public SoundEnhancementsPayloadInspector(string? root)
+        : this(root, SoundPayloadRootRule.Any)
+    {
+    }
+
+    /// <summary>
+    /// The app's default: a payload inside an installed package folder when one is given, else the
+    /// root (or the folder next to the app).
+    /// </summary>
+    public SoundEnhancementsPayloadInspector(string? root, string? packageRoot)
+        : this(packageRoot is null ? root : Path.Combine(packageRoot, "sound-enhancements"),
+            packageRoot is null ? SoundPayloadRootRule.Any : SoundPayloadRootRule.PackageInstall)
+    {
+    }
+
     public static SoundEnhancementsPayloadInspector ForBridgeInstall(string? root) =>
         new(root, SoundPayloadRootRule.EvnoTixInstall);
 
@@ -363,7 +382,7 @@ public partial class SoundEnhancementsPayloadInspector
     {
         try
         {
-            var manifestPath = ResolveOwnedPath("manifest.json");
+            var manifestPath = ResolveOwnedPath("sound-package.json");
             SoundPayloadManifest manifest;
             await using (var stream = File.OpenRead(manifestPath))
             {
