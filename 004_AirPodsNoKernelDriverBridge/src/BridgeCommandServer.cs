@@ -331,9 +331,9 @@ public sealed class BridgeCommandServer
         switch (request.Command)
         {
             case "getBattery":
-                if (!HasDetectedCapability(snapshot, NoKernelCapability.Battery))
+                if (!HasDetectedCapability(snapshot, NoKernelCapability.ExactBattery))
                 {
-                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.Battery);
+                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.ExactBattery);
                 }
 
                 {
@@ -344,9 +344,9 @@ public sealed class BridgeCommandServer
                 }
 
             case "getWearState":
-                if (!HasDetectedCapability(snapshot, NoKernelCapability.Wear))
+                if (!HasDetectedCapability(snapshot, NoKernelCapability.ExactWearDetection))
                 {
-                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.Wear);
+                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.ExactWearDetection);
                 }
 
                 {
@@ -357,9 +357,9 @@ public sealed class BridgeCommandServer
                 }
 
             case "getCaseState":
-                if (!HasDetectedCapability(snapshot, NoKernelCapability.CaseState))
+                if (!HasDetectedCapability(snapshot, NoKernelCapability.ExactCaseState))
                 {
-                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.CaseState);
+                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.ExactCaseState);
                 }
 
                 {
@@ -370,17 +370,17 @@ public sealed class BridgeCommandServer
                 }
 
             case "getNoiseMode":
-                if (!HasCapability(snapshot, NoKernelCapability.NoiseMode)
-                    && !HasDetectedCapability(snapshot, NoKernelCapability.NoiseMode))
+                if (!HasCapability(snapshot, NoKernelCapability.NoiseControl)
+                    && !HasDetectedCapability(snapshot, NoKernelCapability.NoiseControl))
                 {
-                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.NoiseMode);
+                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.NoiseControl);
                 }
 
                 // Reading or setting noise mode needs the capability in the reported set; a
                 // detected-only entry leads to the same unavailable reply.
-                if (!HasCapability(snapshot, NoKernelCapability.NoiseMode))
+                if (!HasCapability(snapshot, NoKernelCapability.NoiseControl))
                 {
-                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.NoiseMode);
+                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.NoiseControl);
                 }
 
                 {
@@ -391,15 +391,15 @@ public sealed class BridgeCommandServer
                 }
 
             case "setNoiseMode":
-                if (!HasCapability(snapshot, NoKernelCapability.NoiseMode)
-                    && !HasDetectedCapability(snapshot, NoKernelCapability.NoiseMode))
+                if (!HasCapability(snapshot, NoKernelCapability.NoiseControl)
+                    && !HasDetectedCapability(snapshot, NoKernelCapability.NoiseControl))
                 {
-                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.NoiseMode);
+                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.NoiseControl);
                 }
 
-                if (!HasCapability(snapshot, NoKernelCapability.NoiseMode))
+                if (!HasCapability(snapshot, NoKernelCapability.NoiseControl))
                 {
-                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.NoiseMode);
+                    return CapabilityUnavailable(request, snapshot, NoKernelCapability.NoiseControl);
                 }
 
                 if (!BridgeEnumParsing.TryParseNoiseMode(request.GetPayload("mode"), out var noiseMode))

@@ -6,7 +6,7 @@ using Microsoft.Win32.SafeHandles;
 
 namespace AirPods.NoKernel.DriverBridge;
 
-public sealed class DeviceIoControlTransport : IDriverTransport
+public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
 {
     private const string LegacyDevicePath = "\\\\.\\AirPodsAapBridge";
     private const uint DefaultAapPsm = 0x1001;
@@ -201,14 +201,14 @@ public sealed class DeviceIoControlTransport : IDriverTransport
 
             return new BridgeAapReadinessResult(
                 DriverLoaded: _driverLoaded,
-                ProcessElevated: true,
+                BridgeConnected: true,
                 InterfaceCount: probes.Count,
                 ReadyInterfaceCount: readyInterfaceCount,
                 SelectedInterfaceReady: selectedInterfaceReady,
-                CanHandleCommands: canHandleCommands,
-                LastAclTransferStatus: lastAclStatus,
-                LastAclTransferStatusName: AapTransferStatusMapper.DescribeName(lastAclStatus),
-                RecommendAction: AapInterfaceProbe.RecommendAction(probes, selectedDeviceId, lastAclStatus)
+                AapSessionReady: canHandleCommands,
+                LastTransferStatus: lastAclStatus,
+                LastTransferStatusName: AapTransferStatusMapper.DescribeName(lastAclStatus),
+                RecommendedAction: AapInterfaceProbe.RecommendAction(probes, selectedDeviceId, lastAclStatus)
             );
         }
         finally
@@ -251,7 +251,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport
         return QueryCaseWithRecoveryAsync(selectedDeviceId, cancellationToken);
     }
 
-    public async Task<(bool Ok, BridgeNoiseMode Mode, string Error)> GetNoiseModeAsync(string selectedDeviceId, CancellationToken cancellationToken = default)
+    public async Task<(bool Supported, BridgeNoiseMode Mode, string Error)> GetNoiseModeAsync(string selectedDeviceId, CancellationToken cancellationToken = default)
     {
         // A mode already received as a notification is returned without any IOCTL, and without
         // checking the noise capability.
@@ -304,7 +304,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport
         }
     }
 
-    public async Task<(bool Ok, BridgeNoiseMode ActualMode, string Error)> SetNoiseModeAsync(BridgeNoiseMode mode, string selectedDeviceId, CancellationToken cancellationToken = default)
+    public async Task<(bool Supported, BridgeNoiseMode Mode, string Error)> SetNoiseModeAsync(BridgeNoiseMode mode, string selectedDeviceId, CancellationToken cancellationToken = default)
     {
         if (!SupportsNoiseControlCommands)
         {
@@ -725,6 +725,9 @@ public sealed class DeviceIoControlTransport : IDriverTransport
 
         return openable[0];
     }
+
+    private static bool HasBatteryValues(BridgeBatteryResult result) =>
+        result.LeftPercent is not null || result.RightPercent is not null || result.CasePercent is not null;
 
     private static bool CanOpenForCommands(AapProbedInterface item) =>
         item.CanOpen && item.Status.TransportAttached == 1 && (item.Status.BthInterfaceAvailable == 1 ||

@@ -1,3 +1,5 @@
+using AirPods.NoKernel.Core;
+
 namespace AirPods.NoKernel.DriverBridge;
 
 /// <summary>

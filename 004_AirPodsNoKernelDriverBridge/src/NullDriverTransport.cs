@@ -29,14 +29,14 @@ public sealed class NullDriverTransport : IDriverTransport
     public BridgeAapReadinessResult GetReadiness(string selectedDeviceId)
         => new(
             DriverLoaded: false,
-            DriverRunning: false,
-            TotalDevicesFound: 0,
-            L2CapConnectedDevices: 0,
-            SelectedDevicePresent: false,
-            SelectedDeviceOpen: false,
-            LastBluetoothStatus: unchecked((uint)-1),
-            LastBluetoothStatusName: "unset_or_unknown",
-            Note: "reinstall driver only if no interfaces found");
+            BridgeConnected: false,
+            InterfaceCount: 0,
+            ReadyInterfaceCount: 0,
+            SelectedInterfaceReady: false,
+            AapSessionReady: false,
+            LastTransferStatus: unchecked((uint)-1),
+            LastTransferStatusName: "unset_or_unknown",
+            RecommendedAction: "reinstall driver only if no interfaces found");
 
     public Task<TransportCommandResult<BridgeBatteryResult>> GetBatteryAsync(
         string selectedDeviceId, CancellationToken cancellationToken = default)

@@ -31,7 +31,7 @@ switch (command)
         break;
     case "write":
     case "advertise":
-        await CreateHost().WriteAsync(selectedDevice, force: true);
+        await CreateHost().WriteAsync(selectedDevice, running: true);
         WriteStatus("running");
         break;
     case "stop":
@@ -100,15 +100,15 @@ async Task RunAsync()
         backend,
         protocol,
         pipeName,
-        onShutdown: () =>
+        shutdownRequested: () =>
         {
             lifetime.RequestStop("ipc_shutdown");
             cancellation.Cancel();
         },
-        soundHost: CreateSoundHost(),
+        sound: CreateSoundHost(),
         clientVerifier: new WindowsBridgeClientVerifier(
             policy,
-            onReject: (verdict, client) => log.Write($"refused client={System.IO.Path.GetFileName(client?.ImagePath ?? "unknown")} packaged={client?.IsPackaged ?? false} reason={verdict.Reason}")));
+            onRefused: (verdict, client) => log.Write($"refused client={System.IO.Path.GetFileName(client?.ImagePath ?? "unknown")} packaged={client?.IsPackaged ?? false} reason={verdict.Reason}")));
 
     Console.WriteLine("EvnoTix DriverBridge (" + backendName + ") " + BridgeCommandServer.BridgeVersion);
     Console.WriteLine("  status:   " + status.StatusPath);
@@ -306,7 +306,7 @@ IDriverBackend CreateBackend()
     var caseState = BridgeEnumParsing.TryParseCaseState(GetOption("--case"), out var parsedCase) ? parsedCase : BridgeCaseState.Closed;
     return new SimulationDriverBackend(
         driverLoaded: driverLoaded,
-        deviceSupported: deviceSupported,
+        selectedDeviceSupported: deviceSupported,
         capabilities: ResolveCapabilities(),
         noiseMode: noiseMode,
         conversationAwareness: bool.TryParse(GetOption("--conversation"), out var conversation) && conversation,
@@ -332,7 +332,7 @@ SoundCommandHost? CreateSoundHost()
     // --sound-root override.
     return root is null
         ? null
-        : SoundCommandHost.CreateForWindows(root, allowManagedRootRepair: GetOption("--sound-root") is null);
+        : SoundCommandHost.CreateForWindows(root, protectedInstall: GetOption("--sound-root") is null);
 }
 
 void PrintUsage()

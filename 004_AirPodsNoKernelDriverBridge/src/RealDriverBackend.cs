@@ -28,34 +28,34 @@ public sealed class RealDriverBackend : IDriverBackend, IDisposable
         {
             return new DriverBackendSnapshot(
                 DriverLoaded: false,
-                DeviceOpened: false,
-                DetectedCapabilities: [],
-                LastLoadError: _transport.LastError,
-                DiagnosticCapabilities: []);
+                SelectedDeviceSupported: false,
+                Capabilities: [],
+                LastError: _transport.LastError,
+                DetectedCapabilities: []);
         }
 
         if (!_transport.DeviceOpened)
         {
             return new DriverBackendSnapshot(
                 DriverLoaded: true,
-                DeviceOpened: false,
-                DetectedCapabilities: [],
-                LastLoadError: _transport.LastError,
-                DiagnosticCapabilities: []);
+                SelectedDeviceSupported: false,
+                Capabilities: [],
+                LastError: _transport.LastError,
+                DetectedCapabilities: []);
         }
 
         var detected = _transport.QueryCapabilities(selectedDeviceId);
         var commandReady = FilterCommandReady(detected);
 
-        // DeviceOpened here means at least one capability came back, not just that the transport
-        // opened the device. DetectedCapabilities keeps only what the transport can actually
-        // command, while DiagnosticCapabilities keeps the raw list.
+        // The selected device counts as supported when at least one capability came back, not just
+        // when the transport opened the device. Capabilities keeps only what the transport can
+        // actually command, while DetectedCapabilities keeps the raw list.
         return new DriverBackendSnapshot(
             DriverLoaded: true,
-            DeviceOpened: detected.Count > 0,
-            DetectedCapabilities: commandReady,
-            LastLoadError: _transport.LastError,
-            DiagnosticCapabilities: detected);
+            SelectedDeviceSupported: detected.Count > 0,
+            Capabilities: commandReady,
+            LastError: _transport.LastError,
+            DetectedCapabilities: detected);
     }
 
     public Task<BridgeBackendResult<BridgeBatteryResult>> GetBatteryAsync(string? selectedDeviceId, CancellationToken cancellationToken = default)
@@ -83,7 +83,7 @@ public sealed class RealDriverBackend : IDriverBackend, IDisposable
     {
         // Runs synchronously on the calling thread and is always reported as success; any problem
         // is expected to show up inside the interface list itself.
-        var interfaces = _transport.ProbeAapInterfaces(selectedDeviceId, includeDiagnostics: true);
+        var interfaces = _transport.ProbeAapInterfaces(selectedDeviceId, probeBattery: true);
         return Task.FromResult(BridgeBackendResult<BridgeAapInterfacesResult>.Success(new BridgeAapInterfacesResult(interfaces)));
     }
 

@@ -155,14 +155,14 @@ public sealed class SimulationDriverBackend : IDriverBackend
         return Task.FromResult(BridgeBackendResult<BridgeAapReadinessResult>.Success(
             new BridgeAapReadinessResult(
                 DriverLoaded: _driverLoaded,
-                DriverRunning: _driverLoaded,
-                TotalDevicesFound: _driverLoaded ? 1 : 0,
-                L2CapConnectedDevices: _driverLoaded ? 1 : 0,
-                SelectedDevicePresent: _selectedDeviceSupported,
-                SelectedDeviceOpen: _driverLoaded && _selectedDeviceSupported,
-                LastBluetoothStatus: 0,
-                LastBluetoothStatusName: "STATUS_SUCCESS",
-                Note: _driverLoaded ? "AAP session ready" : "restart DriverBridge")));
+                BridgeConnected: _driverLoaded,
+                InterfaceCount: _driverLoaded ? 1 : 0,
+                ReadyInterfaceCount: _driverLoaded ? 1 : 0,
+                SelectedInterfaceReady: _selectedDeviceSupported,
+                AapSessionReady: _driverLoaded && _selectedDeviceSupported,
+                LastTransferStatus: 0,
+                LastTransferStatusName: "STATUS_SUCCESS",
+                RecommendedAction: _driverLoaded ? "AAP session ready" : "restart DriverBridge")));
     }
 
     /// <summary>

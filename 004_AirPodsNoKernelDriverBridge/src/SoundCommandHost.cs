@@ -117,6 +117,31 @@ public sealed partial class SoundCommandHost
             : ["sound"];
     }
 
+    /// <summary>
+    /// Runs the availability probe at most once per <see cref="SetupAvailabilityLifetime"/>; a
+    /// verdict younger than that is answered from the cache.
+    /// </summary>
+    private async Task<bool> IsSetupAvailableAsync(CancellationToken cancellationToken)
+    {
+        var now = _clock();
+        lock (_availabilityLock)
+        {
+            if (now - _availabilityCheckedUtc < SetupAvailabilityLifetime)
+            {
+                return _availabilityCached;
+            }
+        }
+
+        var available = await _setupAvailable(cancellationToken).ConfigureAwait(false);
+        lock (_availabilityLock)
+        {
+            _availabilityCached = available;
+            _availabilityCheckedUtc = now;
+        }
+
+        return available;
+    }
+
     public async Task<BridgeCommandResponse> HandleAsync(BridgeCommandRequest request, CancellationToken cancellationToken)
     {
         switch (request.Command)
