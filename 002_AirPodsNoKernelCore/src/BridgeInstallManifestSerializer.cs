@@ -49,7 +49,7 @@ public static partial class BridgeInstallManifestSerializer
         if (manifest.SchemaVersion < BridgeInstallManifest.MinimumSupportedSchemaVersion ||
             manifest.SchemaVersion > BridgeInstallManifest.CurrentSchemaVersion)
             return $"Install manifest schema version {manifest.SchemaVersion} is not supported.";
-        if (string.IsNullOrWhiteSpace(manifest.PackageRoot) || !Path.IsPathRooted(manifest.PackageRoot))
+        if (string.IsNullOrWhiteSpace(manifest.PackageRoot))
             return "Install manifest has no package root.";
         if (string.IsNullOrWhiteSpace(manifest.BridgeExecutablePath))
             return "Install manifest has no Bridge executable.";

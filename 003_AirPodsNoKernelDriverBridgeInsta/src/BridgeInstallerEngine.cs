@@ -203,7 +203,7 @@ public sealed class BridgeInstallerEngine
             driver.Detail,
             "Open EvnoTix to activate enhanced controls.",
             _platform.Paths.LogPath,
-            manifest: manifest);
+            Manifest: manifest);
     }
 
     private async Task<BridgeInstallResult> InstallAsync(
@@ -528,7 +528,7 @@ public sealed class BridgeInstallerEngine
     /// </summary>
     private static BridgeInstallResult WithNoiseControlNote(BridgeInstallResult result, BridgePackageLayout package)
     {
-        if (!result.Ok || package.NoiseControlSkipped is not { } note)
+        if (!result.Ok || package.NoiseControlSkipped is not { Length: > 0 } note)
             return result;
         return result with
         {
@@ -650,7 +650,7 @@ public sealed class BridgeInstallerEngine
                 autostartDetail,
                 "Open EvnoTix. Sound Enhancements appear on the Sound page.",
                 _platform.Paths.LogPath,
-                manifest: manifest);
+                Manifest: manifest);
         }
         catch (Exception ex)
         {
