@@ -687,9 +687,7 @@ public enum HeadphonesUiState
 
 public enum HeadphonesUserIntent
 {
-    None,
-    Connect,
-    Release
+    None
 }
 
 public enum MicrophoneRoutingAction
@@ -704,7 +702,6 @@ public enum MicrophoneRoutingAction
 [Flags]
 public enum KtapFlags : uint
 {
-    None = 0,
     EqualizerEnabled = 1 << 0,
     LimiterEnabled = 1 << 1,
     VolatileOverride = 1 << 2,

@@ -220,6 +220,19 @@ public sealed class CoreJobTests
     }
 
     [Fact]
+    public void OverviewAndRowsFollowTheModelAndItsState()
+    {
+        var overview = DeviceOverviewModelBuilder.Build(DeviceProfileDetector.Detect("AirPods Pro"), 80, null, 50);
+        Assert.Equal((DeviceArtworkKey.AirPodsPro, DeviceBatteryLayout.LeftRightCase, true), (overview.Artwork, overview.BatteryLayout, overview.AnyBatteryAvailable));
+        Assert.Contains(overview.BatteryCells, cell => cell.ValueText == DeviceOverviewModel.NoValue);
+
+        DeviceRowModel Row(bool bluetooth, bool output) => DeviceRowStateMapper.MapHeadphones(new HeadphoneRowInputs(
+            "k", "Pods", true, null!, bluetooth, false, output, "", "", output, DeviceRowStateMapper.BatterySegments(overview), false, "", false));
+        Assert.Equal((DeviceRowTone.Warning, DeviceRowAction.None), (Row(false, false).StatusTone, Row(false, false).PrimaryActionCommand));
+        Assert.NotEqual(Row(false, false).StatusLabel, Row(true, true).StatusLabel);
+    }
+
+    [Fact]
     public async Task HeadphonesOrchestratorRunsActionsInOrderAndStopsAtFailure()
     {
         var snapshot = new HeadphonesStateSnapshot(true, false, false, false, false, false, false, false, "", "", false,
