@@ -10,10 +10,15 @@ namespace AirPods.NoKernel.Core;
 /// </summary>
 public static partial class PrivacySanitizer
 {
-    [GeneratedRegex(@"\b([0-9A-Fa-f]{2}[:-]){5}[0-9A-Fa-f]{2}\b|\b[0-9A-Fa-f]{12}\b")]
+    /// <summary>
+    /// A colon or dash separated address, or twelve hex digits after a device path separator as in
+    /// "&amp;0&amp;AABBCCDDEEFF" (in JSON "\u00260\u0026AABBCCDDEEFF") or "Dev_aabbccddeeff"; GUID parts
+    /// and stable identifiers stay.
+    /// </summary>
+    [GeneratedRegex(@"\b([0-9A-Fa-f]{2}[:-]){5}[0-9A-Fa-f]{2}\b|(?<=[&_\\#]|\\u0026)[0-9A-Fa-f]{12}(?![0-9A-Fa-f])")]
     private static partial Regex BluetoothAddress();
 
-    [GeneratedRegex(@"(?i)(\\Users\\|/home/|/Users/)[^\\/""\s]+")]
+    [GeneratedRegex(@"(?i)(\\+Users\\+|/home/|/Users/)[^\\/""\s]+")]
     private static partial Regex UserFolder();
 
     [GeneratedRegex(@"[\w.+-]+@[\w-]+\.[\w.-]+")]

@@ -326,12 +326,14 @@ public sealed class CoreJobTests
     {
         var folder = TestSupport.NewFolder();
         var path = Path.Combine(folder, "app-events.jsonl");
-        await new JsonlLog(path).WriteAsync(new { device = "AA:BB:CC:DD:EE:FF", file = "/home/alice/x" });
+        await new JsonlLog(path).WriteAsync(new { device = "AA:BB:CC:DD:EE:FF", file = "/home/alice/x", path = "BTHENUM\\7&1&0&AABBCCDDEEFF_C", id = PrivacySanitizer.StableIdentifier("dev") });
         await new JsonlLog(Path.Combine(folder, "raw-trace.jsonl")).WriteAsync(new { x = 1 });
         Assert.False(File.Exists(Path.Combine(folder, "raw-trace.jsonl")));
         var text = await File.ReadAllTextAsync(path);
         Assert.DoesNotContain("AA:BB", text);
         Assert.DoesNotContain("alice", text);
+        Assert.DoesNotContain("AABBCC", text);
+        Assert.Contains(PrivacySanitizer.StableIdentifier("dev"), text);
         Assert.Equal(PrivacySanitizer.StableIdentifier("dev"), PrivacySanitizer.SanitizeIdentifier("DEV ", true));
         Assert.Equal("under_100ms", ReleaseDiagnosticsPolicy.DurationBucket(20));
 
