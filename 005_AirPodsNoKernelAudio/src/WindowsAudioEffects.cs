@@ -9,7 +9,6 @@ namespace AirPods.NoKernel.Audio;
 /// <summary>Registry locations of one render endpoint's effect settings.</summary>
 internal static class AudioEffectsRegistry
 {
-    public const string ApoClsid = "{F224AF94-A525-4587-AC39-4D8055BD8377}";
     public const string RenderPrefix = "{0.0.0.00000000}.";
     public const string EvnoTixContext = "{13C7B738-A50A-40BE-8D22-02F1598C957A}";
     public const string ModeEffectKey = "{d04e05a6-594b-4fb6-a80d-01af5eed7d1d},6";
@@ -85,7 +84,7 @@ public sealed class AudioEffectsGraphActivation(
             return Task.FromResult(new AudioEffectsGraphActivationResult(false, "not_windows", AudioEffectsRegistry.NotWindows));
         var reset = _reset.Reset(endpointId);
         var attached = _inspector.InspectAssociation(endpointId) is { Available: true } association
-            && association.Carries(AudioEffectsRegistry.ApoClsid);
+            && association.Carries(BridgeAudioEffectsManifest.EndpointEffectClsid);
         return Task.FromResult(new AudioEffectsGraphActivationResult(
             reset.Ok && attached,
             reset.Method,
@@ -191,7 +190,7 @@ public sealed class WindowsAudioEffectsClient(IAudioEffectsEndpointInspector? in
         if (!OperatingSystem.IsWindows())
             return AudioEffectsStatusResult.NotInstalled with { EndpointId = endpointId, Message = AudioEffectsRegistry.NotWindows };
         var installed = _inspector.InspectAssociation(endpointId) is { Available: true } association
-            && association.Carries(AudioEffectsRegistry.ApoClsid);
+            && association.Carries(BridgeAudioEffectsManifest.EndpointEffectClsid);
         if (!installed) return AudioEffectsStatusResult.NotInstalled with { EndpointId = endpointId };
         var bound = endpointId.Equals(_boundEndpointId, StringComparison.OrdinalIgnoreCase) && endpointId.Length > 0;
         var bypassed = bound && ReadBypass(endpointId);
