@@ -52,10 +52,6 @@ public sealed class DriverBridgeAutoStartupOrchestrator
         CancellationToken cancellationToken = default)
     {
         var status = await host.QueryBridgeStatusAsync(cancellationToken).ConfigureAwait(false);
-        if (!settings.AutoConnectAdvancedDriver)
-        {
-            return Finish(DriverBridgeAutoPhase.Inactive, status, null, false, "Advanced driver auto-connect is off.", "");
-        }
         if (!status.BridgeInstalled)
         {
             return Finish(DriverBridgeAutoPhase.DriverPackageNotInstalled, status, null, false, "DriverBridge is not installed.", "install DriverBridge");
