@@ -578,17 +578,22 @@ public enum EqualizerMode
     Parametric
 }
 
+/// <summary>
+/// The catalogue assigns Available and StandardWindows; device profiles read Available as
+/// Controlled, and the feature presentation reads it as MachineReportedExperimental and
+/// StandardWindows as Implemented, so those names share one value.
+/// </summary>
 public enum EvnoTixSupportLevel
 {
     NotImplemented,
     Read,
     Available,
-    Controlled,
+    Controlled = Available,
+    MachineReportedExperimental = Available,
     CurrentOnly,
     Experimental,
-    MachineReportedExperimental,
     Implemented,
-    StandardWindows
+    StandardWindows = Implemented
 }
 
 public enum FeatureKnowledge

@@ -5,8 +5,8 @@ using System.Text.RegularExpressions;
 namespace AirPods.NoKernel.Core;
 
 /// <summary>
-/// Removes personal data from text bound for logs: Bluetooth addresses, user folder names, e-mail
-/// addresses and long device identifiers. With privacy mode off text passes through unchanged.
+/// Removes personal data from text bound for logs: Bluetooth addresses, user folder names and
+/// e-mail addresses. With privacy mode off text passes through unchanged.
 /// </summary>
 public static partial class PrivacySanitizer
 {

@@ -39,7 +39,7 @@ public static class NotificationVoices
 public static class StorageConstants
 {
     /// <summary>Stored consent counts only while it names this version.</summary>
-    public const string DataCollectionConsentVersion = "1";
+    public const string DataCollectionConsentVersion = ReleaseDiagnosticsPolicy.ConsentVersion;
 }
 
 public static class NoKernelStateSchema

@@ -5,20 +5,7 @@ public static class SoundPresetCatalog
 {
     public static EqPreset Flat { get; } = new() { Id = "flat", Name = "Flat" };
 
-    public static IReadOnlyList<EqPreset> All { get; } =
-    [
-        Flat,
-        new EqPreset
-        {
-            Id = "bass", Name = "Bass boost", Mode = EqualizerMode.Parametric,
-            Bands = [new ParametricEqBand("band-1", EqFilterType.LowShelf, 105, 6, 0.7)]
-        },
-        new EqPreset
-        {
-            Id = "vocal", Name = "Vocal clarity", Mode = EqualizerMode.Parametric,
-            Bands = [new ParametricEqBand("band-1", EqFilterType.Peaking, 2500, 3, 1)]
-        }
-    ];
+    public static IReadOnlyList<EqPreset> All { get; } = [Flat];
 
     public static bool IsBuiltIn(string? id) => Find(id) is not null;
 
@@ -38,8 +25,6 @@ public static class SoundDspValidation
     public static EqPreset NormalizeForSampleRate(EqPreset preset, double sampleRate)
     {
         ArgumentNullException.ThrowIfNull(preset);
-        if (!double.IsFinite(sampleRate) || sampleRate < 8000)
-            throw new ArgumentOutOfRangeException(nameof(sampleRate));
         var normalized = preset.Normalize(allowBuiltInId: true);
         var limit = sampleRate * MaximumFrequencyShare;
         return normalized with

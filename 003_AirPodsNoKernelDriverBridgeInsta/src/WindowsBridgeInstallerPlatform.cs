@@ -70,6 +70,7 @@ public sealed partial class WindowsBridgeInstallerPlatform : IBridgeInstallerPla
         if (!marker.Ok || !marker.Output.Contains("0x1", StringComparison.OrdinalIgnoreCase))
             return InstallerPlatformResult.Success("Test Mode was not changed by EvnoTix.");
         var run = await RunAsync("bcdedit.exe", "/set testsigning off", cancellationToken).ConfigureAwait(false);
+        if (run.Ok) await DeleteKeyAsync(RegistrationKey, "", cancellationToken, "TestModeEnabledByInstaller").ConfigureAwait(false);
         return run.Ok
             ? new InstallerPlatformResult(true, 0, "Test Mode was turned off.", RestartRequired: true)
             : new InstallerPlatformResult(false, run.ExitCode, run.Output);
@@ -147,9 +148,21 @@ public sealed partial class WindowsBridgeInstallerPlatform : IBridgeInstallerPla
         return new InstallerPlatformResult(run.Ok, run.ExitCode, run.Ok ? "Bridge was started." : "Bridge starts at the next sign-in.");
     }
 
+    /// <summary>The entry runs a copy of this installer kept beside the install, so uninstall does not need the download.</summary>
     public async Task<InstallerPlatformResult> RegisterUninstallEntryAsync(BridgeInstallManifest manifest, CancellationToken cancellationToken)
     {
-        var uninstall = $"\\\"{Path.Combine(Paths.SetupCacheRoot, "EvnoTix.Bridge.Installer.exe")}\\\" uninstall";
+        try
+        {
+            Directory.CreateDirectory(Paths.SetupCacheRoot);
+            // A repair started from the entry already runs the copy.
+            if (Environment.ProcessPath is { } running && !Path.GetFullPath(running).Equals(Path.GetFullPath(Paths.CachedInstallerPath), StringComparison.OrdinalIgnoreCase))
+                File.Copy(running, Paths.CachedInstallerPath, overwrite: true);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return new InstallerPlatformResult(false, -1, ex.Message);
+        }
+        var uninstall = $"\\\"{Paths.CachedInstallerPath}\\\" uninstall";
         foreach (var (name, value) in new[] { ("DisplayName", "EvnoTix Bridge"), ("DisplayVersion", manifest.ProductVersion), ("Publisher", "EvnoTix"), ("InstallLocation", manifest.PackageRoot), ("UninstallString", uninstall) })
         {
             var run = await RunAsync("reg.exe", $"add \"{UninstallKey}\" /v {name} /t REG_SZ /d \"{value}\" /f", cancellationToken).ConfigureAwait(false);
@@ -158,8 +171,19 @@ public sealed partial class WindowsBridgeInstallerPlatform : IBridgeInstallerPla
         return InstallerPlatformResult.Success("Listed in Settings > Apps.");
     }
 
-    public Task<InstallerPlatformResult> RemoveUninstallEntryAsync(CancellationToken cancellationToken) =>
-        DeleteKeyAsync(UninstallKey, "Settings > Apps entry removed.", cancellationToken);
+    public async Task<InstallerPlatformResult> RemoveUninstallEntryAsync(CancellationToken cancellationToken)
+    {
+        var removed = await DeleteKeyAsync(UninstallKey, "Settings > Apps entry removed.", cancellationToken).ConfigureAwait(false);
+        try
+        {
+            if (File.Exists(Paths.CachedInstallerPath)) File.Delete(Paths.CachedInstallerPath);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            return new InstallerPlatformResult(false, -1, ex.Message);
+        }
+        return removed;
+    }
 
     public async Task<StagedBridgePackage> StagePackageAsync(BridgePackageLayout package, CancellationToken cancellationToken)
     {
@@ -280,13 +304,16 @@ public sealed partial class WindowsBridgeInstallerPlatform : IBridgeInstallerPla
     {
         try
         {
-            File.Delete(Paths.ManifestPath);
+            if (File.Exists(Paths.ManifestPath)) File.Delete(Paths.ManifestPath);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return new InstallerPlatformResult(false, -1, ex.Message);
         }
-        return await DeleteKeyAsync(RegistrationKey, "Bridge registration removed.", cancellationToken).ConfigureAwait(false);
+        // The Test Mode marker outlives a removed registration (a rollback), so uninstall can still
+        // turn Test Mode off; RestoreTestModeAsync clears it.
+        var marker = await RunAsync("reg.exe", $"query \"{RegistrationKey}\" /v TestModeEnabledByInstaller", cancellationToken).ConfigureAwait(false);
+        return await DeleteKeyAsync(RegistrationKey, "Bridge registration removed.", cancellationToken, marker.Ok ? "PackageRoot" : null).ConfigureAwait(false);
     }
 
     public Task<InstallerPlatformResult> RemoveInstalledFilesAsync(CancellationToken cancellationToken)
@@ -352,10 +379,12 @@ public sealed partial class WindowsBridgeInstallerPlatform : IBridgeInstallerPla
         return null;
     }
 
-    private async Task<InstallerPlatformResult> DeleteKeyAsync(string key, string detail, CancellationToken cancellationToken)
+    /// <summary>Deletes the key, or only its named value.</summary>
+    private async Task<InstallerPlatformResult> DeleteKeyAsync(string key, string detail, CancellationToken cancellationToken, string? value = null)
     {
-        if (!(await RunAsync("reg.exe", $"query \"{key}\"", cancellationToken).ConfigureAwait(false)).Ok) return InstallerPlatformResult.Success(detail);
-        var run = await RunAsync("reg.exe", $"delete \"{key}\" /f", cancellationToken).ConfigureAwait(false);
+        var target = value is null ? $"\"{key}\"" : $"\"{key}\" /v {value}";
+        if (!(await RunAsync("reg.exe", $"query {target}", cancellationToken).ConfigureAwait(false)).Ok) return InstallerPlatformResult.Success(detail);
+        var run = await RunAsync("reg.exe", $"delete {target} /f", cancellationToken).ConfigureAwait(false);
         return new InstallerPlatformResult(run.Ok, run.ExitCode, run.Ok ? detail : run.Output);
     }
 

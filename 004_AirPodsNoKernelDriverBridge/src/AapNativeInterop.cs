@@ -238,12 +238,11 @@ public static class AapInterfaceProbe
 /// <summary>Chooses among probed interfaces: ready ones for the selected device first.</summary>
 public sealed class AapInterfaceSelector
 {
-    private readonly IReadOnlyList<AapProbedInterface> probes;
+    private readonly IReadOnlyList<AapProbedInterface> _probes;
 
-    /// <summary>The interop is the one the probes came from; the choice reads only the probes.</summary>
-    public AapInterfaceSelector(INativeInterop interop, IReadOnlyList<AapProbedInterface> probes) => this.probes = probes;
+    public AapInterfaceSelector(IReadOnlyList<AapProbedInterface> probes) => _probes = probes;
 
-    public int ReadyInterfaceCount => probes.Count(AapInterfaceProbe.IsReady);
+    public int ReadyInterfaceCount => _probes.Count(AapInterfaceProbe.IsReady);
 
     public bool SelectedInterfaceReady(string? selectedDeviceId) => SelectReadyInterface(selectedDeviceId) is not null;
 
@@ -252,14 +251,14 @@ public sealed class AapInterfaceSelector
     /// </summary>
     public AapProbedInterface? SelectReadyInterface(string? selectedDeviceId)
     {
-        var ready = probes.Where(AapInterfaceProbe.IsReady).ToArray();
+        var ready = _probes.Where(AapInterfaceProbe.IsReady).ToArray();
         if (string.IsNullOrWhiteSpace(selectedDeviceId)) return ready.Length == 1 ? ready[0] : null;
         return ready.FirstOrDefault(probe => probe.IsLikelySelectedDevice);
     }
 
     /// <summary>Any openable interface to read the driver version from, ready ones first.</summary>
     public AapProbedInterface? SelectProbeInterface() =>
-        probes.Where(probe => probe.CanOpen)
+        _probes.Where(probe => probe.CanOpen)
             .OrderByDescending(AapInterfaceProbe.IsReady)
             .ThenByDescending(probe => probe.Status.State)
             .FirstOrDefault();

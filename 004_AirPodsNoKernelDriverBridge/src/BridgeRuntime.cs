@@ -116,8 +116,6 @@ public sealed class BridgeLifetime : IDisposable
         Save("running");
     }
 
-    public string? StopReason => _stopReason;
-
     public void RequestStop(string reason)
     {
         if (Interlocked.CompareExchange(ref _stopReason, reason, null) is null)

@@ -373,7 +373,7 @@ void PrintUsage()
     Simulation state (for 'start'):
       --noise <mode>             off|transparency|adaptive|noiseCancellation (default: off)
       --conversation <bool>      true|false (default: false)
-      --wear <state>             noneInEar|leftInEar|rightInEar|bothInEar (default: bothInEar)
+      --wear <state>             unknown|allNotInEar|oneInEar|bothInEar|inEar (default: bothInEar)
       --case <state>             open|closed (default: closed)
       --battery-left <0-100>     Simulated left battery (default: 80)
       --battery-right <0-100>    Simulated right battery (default: 80)

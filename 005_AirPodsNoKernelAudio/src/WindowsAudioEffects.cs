@@ -69,7 +69,11 @@ public sealed class WindowsAudioEffectsGraphReset(IProcessCommandRunner? runner 
     }
 }
 
-/// <summary>Reloads the effect graph after setup and reports whether the component is then attached.</summary>
+/// <summary>
+/// Reloads the effect graph after setup, or in Passive mode only looks at the endpoint again, and
+/// reports whether the component is then attached. Off Windows the reset and the inspector answer
+/// "not on Windows".
+/// </summary>
 public sealed class AudioEffectsGraphActivation(
     IAudioEffectsGraphReset? reset = null,
     IAudioEffectsEndpointInspector? inspector = null) : IAudioEffectsGraphActivation
@@ -80,9 +84,7 @@ public sealed class AudioEffectsGraphActivation(
     public Task<AudioEffectsGraphActivationResult> ActivateAsync(string endpointId, AudioEffectsActivationMode mode, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        if (!OperatingSystem.IsWindows())
-            return Task.FromResult(new AudioEffectsGraphActivationResult(false, "not_windows", AudioEffectsRegistry.NotWindows));
-        var reset = _reset.Reset(endpointId);
+        var reset = mode == AudioEffectsActivationMode.Passive ? new AudioEffectsGraphResetResult(true, "passive") : _reset.Reset(endpointId);
         var attached = _inspector.InspectAssociation(endpointId) is { Available: true } association
             && association.Carries(BridgeAudioEffectsManifest.EndpointEffectClsid);
         return Task.FromResult(new AudioEffectsGraphActivationResult(

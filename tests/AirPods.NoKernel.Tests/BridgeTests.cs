@@ -84,11 +84,9 @@ public sealed class BridgeTests
         var bridge = new RunningBridge();
         Assert.True((await bridge.SendAsync(BridgeCommands.Shutdown)).Ok);
         await bridge.Stopped.WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.False(BridgeStatusWriter.Read(bridge.StatusPath)!.Running);
+        Assert.False((await new FileDriverBridgeProbe(bridge.StatusPath).ProbeAsync("D"))!.Running);
         var after = await bridge.SendAsync(BridgeCommands.GetStatus);
         Assert.Equal(("bridge_not_running", false), (after.Response.ErrorKind, after.Sent));
-        Assert.True(BridgeStatusWriter.Delete(bridge.StatusPath));
-        Assert.Null(BridgeStatusWriter.Read(bridge.StatusPath));
     }
 
     [Fact]

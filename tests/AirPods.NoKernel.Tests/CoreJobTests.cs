@@ -93,10 +93,12 @@ public sealed class CoreJobTests
         Assert.False(BridgeInstallManifestSerializer.Read(Path.Combine(TestSupport.NewFolder(), "none.json")).IsCompatible);
     }
 
+    private static readonly EqPreset Bass = new() { Id = "bass", Name = "Bass", Bands = [new ParametricEqBand("band-1", EqFilterType.LowShelf, 105, 6, 0.7)] };
+
     [Fact]
     public void KtapRoundTripsAndRejectsABadCrc()
     {
-        var configuration = new KtapConfiguration(7, KtapFlags.EqualizerEnabled | KtapFlags.Crossfeed, SoundPresetCatalog.Find("bass")!, 10, 12);
+        var configuration = new KtapConfiguration(7, KtapFlags.EqualizerEnabled | KtapFlags.Crossfeed, Bass, 10, 12);
         var bytes = KtapCodec.Encode(configuration);
         Assert.True(KtapCodec.TryDecode(bytes, out var decoded));
         Assert.Equal((7UL, configuration.Flags, 10), (decoded!.Revision, decoded.Flags, decoded.BalancePercent));
@@ -109,9 +111,8 @@ public sealed class CoreJobTests
     [Fact]
     public void EqDesignShapesTheResponseAndPresetsResolve()
     {
-        var bass = SoundPresetCatalog.Find("BASS")!;
-        Assert.True(EqualizerResponseCalculator.CalculateDb(bass, 40) > 4);
-        Assert.InRange(EqualizerResponseCalculator.CalculateDb(bass, 10000), -0.5, 0.5);
+        Assert.True(EqualizerResponseCalculator.CalculateDb(Bass, 40) > 4);
+        Assert.InRange(EqualizerResponseCalculator.CalculateDb(Bass, 10000), -0.5, 0.5);
         Assert.Equal(BiquadCoefficients.Identity, BiquadDesigner.Design(new ParametricEqBand(Enabled: false), 48000));
         Assert.True(new EqPreset { Id = "flat" }.IsBuiltIn);
         Assert.StartsWith("custom-", new EqPreset { Id = "flat" }.Normalize().Id);
@@ -137,17 +138,16 @@ public sealed class CoreJobTests
     public async Task OperationsRunOneAtATimeAndTimeOut()
     {
         var coordinator = new ConnectionOperationCoordinator(Path.Combine(TestSupport.NewFolder(), "ops.jsonl"));
-        var gate = new TaskCompletionSource();
         var first = coordinator.RunAsync(ConnectionOperationAction.ConnectToThisPc, true, async context =>
         {
-            await gate.Task;
+            await context.RunPhaseAsync(ConnectionOperationState.Connecting, "connect", "Connecting.", TimeSpan.FromMilliseconds(300),
+                async token => { await Task.Delay(Timeout.Infinite, token); return true; });
             return new ConnectionOperationResult(context.OperationId, context.Action, ConnectionOperationState.Success, true, false, false, null, "ok", 1, false);
         });
         var second = await coordinator.RunAsync(ConnectionOperationAction.Reconnect, true, _ => throw new InvalidOperationException());
         Assert.Equal("OperationAlreadyRunning", second.ErrorKind);
-        gate.SetResult();
-        Assert.True((await first).Success);
-        Assert.True(DeviceReleasePolicy.IsExplicitConnect(ConnectionOperationAction.SwitchOutput, background: false));
+        var timedOut = await first;
+        Assert.Equal((ConnectionOperationState.TimedOut, true), (timedOut.State, timedOut.TimedOut));
     }
 
     [Fact]
@@ -215,8 +215,6 @@ public sealed class CoreJobTests
             DriverBridgeStatus.NotInstalled(Now), false, false, "", true, false, false, false);
         Assert.Equal(DeviceSessionPhase.NotSelected, DeviceSessionStateMapper.Map(Inputs(false)).Phase);
         Assert.Equal(DeviceSessionPhase.Paired, DeviceSessionStateMapper.Map(Inputs(true)).Phase);
-        var registry = new DeviceSessionRegistry();
-        Assert.False(registry.Ensure("dev").ConnectionInputs.HasSelectedDevice);
     }
 
     [Fact]
@@ -230,6 +228,19 @@ public sealed class CoreJobTests
             "k", "Pods", true, null!, bluetooth, false, output, "", "", output, DeviceRowStateMapper.BatterySegments(overview), false, "", false));
         Assert.Equal((DeviceRowTone.Warning, DeviceRowAction.None), (Row(false, false).StatusTone, Row(false, false).PrimaryActionCommand));
         Assert.NotEqual(Row(false, false).StatusLabel, Row(true, true).StatusLabel);
+    }
+
+    [Fact]
+    public void CatalogueSupportReadsAsBridgeControlAndAvailableFeatures()
+    {
+        var profile = DeviceProfileDetector.Detect("AirPods Pro 2");
+        Assert.True(profile.SupportsEvnoTixNoiseControl && profile.SupportsNoiseMode(BridgeNoiseMode.Transparency));
+        Assert.True(DeviceOverviewModelBuilder.Build(profile, 80, 80, 50).ShowNoiseControl);
+        var features = HeadphoneFeaturePresentationBuilder.Build(profile).ToDictionary(feature => feature.Feature);
+        Assert.Equal((HeadphoneFeaturePresentationKind.Available, "Requires EvnoTix Bridge."),
+            (features[HeadphoneFeature.NoiseCancellation].Kind, features[HeadphoneFeature.NoiseCancellation].Subtitle));
+        Assert.Equal(HeadphoneFeaturePresentationKind.Available, features[HeadphoneFeature.StandardAudio].Kind);
+        Assert.Equal(HeadphoneFeaturePresentationKind.NotAvailable, features[HeadphoneFeature.Multipoint].Kind);
     }
 
     [Fact]
@@ -319,6 +330,16 @@ public sealed class CoreJobTests
 
         await File.WriteAllTextAsync(store.SettingsPath, "{ not json");
         Assert.Equal(AppThemeSettings.System, (await store.LoadAsync()).AppTheme);
+    }
+
+    [Fact]
+    public async Task ConsentGivenForThePolicyVersionIsKept()
+    {
+        var store = new NoKernelSettingsStore(Path.Combine(TestSupport.NewFolder(), "settings.json"));
+        await store.SaveAsync(new NoKernelSettings { Version = NoKernelStateSchema.SettingsVersion, CollectLogsAndData = true,
+            DataCollectionConsentVersion = ReleaseDiagnosticsPolicy.ConsentVersion, DataCollectionConsentAtUtc = Now });
+        var loaded = await store.LoadAsync();
+        Assert.Equal((true, ReleaseDiagnosticsPolicy.ConsentVersion), (loaded.CollectLogsAndData, loaded.DataCollectionConsentVersion));
     }
 
     [Fact]

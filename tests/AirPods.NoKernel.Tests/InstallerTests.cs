@@ -88,6 +88,9 @@ public sealed class InstallerTests
         Assert.Equal((true, 0, "complete"), (installed.Ok, installed.NumericExitCode, installed.Stage));
         Assert.True(File.Exists(Path.Combine(paths.InstallRoot, "sound-enhancements", "sound-package.json")));
         Assert.Equal(["sound"], BridgeInstallManifestSerializer.Read(paths.ManifestPath).Manifest!.Components);
+        var entry = await runner.RunAsync("reg.exe", $"query \"HKLM\\{BridgeInstallPaths.UninstallKeyPath}\" /v UninstallString");
+        Assert.Contains(paths.CachedInstallerPath, entry.StandardOutput);
+        Assert.True(File.Exists(paths.CachedInstallerPath));
         await InstallerResultWriter.PersistAsync(installed, paths);
         Assert.Contains("\"exitCode\": \"success\"", File.ReadAllText(paths.StatusPath));
 
@@ -97,7 +100,7 @@ public sealed class InstallerTests
 
         var removed = await Run(engine, "uninstall");
         Assert.True(removed.Ok);
-        Assert.False(Directory.Exists(paths.InstallRoot) || File.Exists(paths.ManifestPath));
+        Assert.False(Directory.Exists(paths.InstallRoot) || File.Exists(paths.ManifestPath) || File.Exists(paths.CachedInstallerPath));
         Assert.Empty(Directory.EnumerateFiles(runner.State, "*", SearchOption.AllDirectories));
         Assert.False((await Run(engine, "status")).Ok);
     }
@@ -138,6 +141,21 @@ public sealed class InstallerTests
         Assert.Equal("off", File.ReadAllText(Path.Combine(runner.State, "testsigning")));
         Assert.False(Directory.Exists(Path.Combine(runner.State, "certificates", "Root")) && Directory.EnumerateFiles(Path.Combine(runner.State, "certificates", "Root")).Any());
         Assert.Empty(Directory.EnumerateFiles(Path.Combine(runner.State, "driverstore")));
+    }
+
+    [Fact]
+    public async Task UninstallTurnsOffTheTestModeARolledBackInstallTurnedOn()
+    {
+        var (engine, paths, runner) = Installer();
+        var package = Package(sound: false, driver: true);
+        await Run(engine, "install", "--package", package, "--enable-test-mode");
+        Directory.CreateDirectory(Path.GetDirectoryName(paths.InstallRoot)!);
+        File.WriteAllText(paths.InstallRoot, "not a folder");
+        Assert.Equal("install_files", (await Run(engine, "install", "--package", package, "--accept-certificate")).Stage);
+        File.Delete(paths.InstallRoot);
+
+        Assert.True((await Run(engine, "uninstall")).Ok);
+        Assert.Equal("off", File.ReadAllText(Path.Combine(runner.State, "testsigning")));
     }
 
     [Fact]
