@@ -240,7 +240,8 @@ public sealed class AapInterfaceSelector
 {
     private readonly IReadOnlyList<AapProbedInterface> _probes;
 
-    public AapInterfaceSelector(IReadOnlyList<AapProbedInterface> probes) => _probes = probes;
+    /// <summary>The choice reads only the probes; the interop is taken as the transport passes it.</summary>
+    public AapInterfaceSelector(INativeInterop interop, IReadOnlyList<AapProbedInterface> probes) => _probes = probes;
 
     public int ReadyInterfaceCount => _probes.Count(AapInterfaceProbe.IsReady);
 

@@ -65,7 +65,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
         }
 
         var probes = AapInterfaceProbe.ProbeAll(_interop, selectedDeviceId);
-        var selected = new AapInterfaceSelector(probes).SelectReadyInterface(selectedDeviceId);
+        var selected = new AapInterfaceSelector(_interop, probes).SelectReadyInterface(selectedDeviceId);
         // Fallback used only when the selector finds no ready interface. It must be openable for
         // commands, must use the notification ABI, and must be tied to the selected device by a
         // flag or by a path match.
@@ -98,7 +98,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
             }
 
             var probes = AapInterfaceProbe.ProbeAll(_interop);
-            var selected = new AapInterfaceSelector(probes).SelectProbeInterface();
+            var selected = new AapInterfaceSelector(_interop, probes).SelectProbeInterface();
             if (selected is null)
             {
                 MarkDriverUnavailable(DescribeProbeFailure(probes));
@@ -178,7 +178,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
         try
         {
             var probes = AapInterfaceProbe.ProbeAll(_interop, selectedDeviceId);
-            var selector = new AapInterfaceSelector(probes);
+            var selector = new AapInterfaceSelector(_interop, probes);
             var readyInterfaceCount = selector.ReadyInterfaceCount;
             var selectedInterfaceReady = selector.SelectedInterfaceReady(selectedDeviceId);
 
@@ -691,13 +691,13 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
     private AapProbedInterface? SelectReadyForCommands(string selectedDeviceId)
     {
         var probes = AapInterfaceProbe.ProbeAll(_interop, selectedDeviceId);
-        return new AapInterfaceSelector(probes).SelectReadyInterface(selectedDeviceId);
+        return new AapInterfaceSelector(_interop, probes).SelectReadyInterface(selectedDeviceId);
     }
 
     private AapProbedInterface? SelectForCommands(string selectedDeviceId)
     {
         var probes = AapInterfaceProbe.ProbeAll(_interop, selectedDeviceId);
-        var selected = new AapInterfaceSelector(probes).SelectReadyInterface(selectedDeviceId);
+        var selected = new AapInterfaceSelector(_interop, probes).SelectReadyInterface(selectedDeviceId);
         if (selected is not null)
         {
             return selected;
