@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using AirPods.NoKernel.Core;
 using AirPods.NoKernel.DriverBridge.Installer;
 using Xunit;
@@ -118,6 +119,25 @@ public sealed class InstallerTests
         Assert.Contains("Unknown option '--bogus'.", InstallerCommandLine.Parse(["install", "--bogus"]).Errors);
         Assert.Contains("resume requires --token.", InstallerCommandLine.Parse(["resume"]).Errors);
         Assert.Equal(BridgeInstallerCommand.Help, InstallerCommandLine.Parse(["help"]).Command);
+    }
+
+    [Fact]
+    public void PayloadArchiveUnpacksInsideItsFolderAndRefusesToLeaveIt()
+    {
+        static MemoryStream Zip(string entry)
+        {
+            var stream = new MemoryStream();
+            using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, leaveOpen: true))
+            using (var writer = new StreamWriter(archive.CreateEntry(entry).Open())) writer.Write("x");
+            stream.Position = 0;
+            return stream;
+        }
+        var folder = TestSupport.NewFolder();
+        EmbeddedBridgePayload.ExtractArchive(Zip("sound-enhancements/sound-package.json"), Path.Combine(folder, "payload"));
+        Assert.Equal("x", File.ReadAllText(Path.Combine(folder, "payload", "sound-enhancements", "sound-package.json")));
+
+        Assert.Throws<InvalidDataException>(() => EmbeddedBridgePayload.ExtractArchive(Zip("../x"), Path.Combine(folder, "escaping")));
+        Assert.False(File.Exists(Path.Combine(folder, "x")));
     }
 
     [Fact]
