@@ -8,7 +8,7 @@ public static class AapTransferStatusMapper
     public const uint NtStatusNoMemory = 0xC0000017;
     public const uint NtStatusBufferTooSmall = 0xC0000023;
     public const uint NtStatusNotSupported = 0xC00000BB;
-    public const uint NtStatusInvalidBufferSize = 0xC00000E8;
+    public const uint NtStatusInvalidBufferSize = 0xC0000206;
     public const uint NtStatusRevisionMismatch = 0xC0000059;
     public const uint NtStatusInvalidDeviceState = 0xC0000184;
     public const uint NtStatusIoTimeout = 0xC00000B5;
@@ -22,11 +22,13 @@ public static class AapTransferStatusMapper
         [NtStatusNoMemory] = "STATUS_NO_MEMORY",
         [NtStatusBufferTooSmall] = "STATUS_BUFFER_TOO_SMALL",
         [NtStatusNotSupported] = "STATUS_NOT_SUPPORTED",
+        [0xC00000E8] = "STATUS_INVALID_USER_BUFFER",
         [NtStatusInvalidBufferSize] = "STATUS_INVALID_BUFFER_SIZE",
         [NtStatusRevisionMismatch] = "STATUS_REVISION_MISMATCH",
         [NtStatusInvalidDeviceState] = "STATUS_INVALID_DEVICE_STATE",
         [NtStatusIoTimeout] = "STATUS_IO_TIMEOUT",
-        [0xC00000D0] = "STATUS_DEVICE_NOT_CONNECTED"
+        [0xC000009D] = "STATUS_DEVICE_NOT_CONNECTED",
+        [0xC00000D0] = "STATUS_REQUEST_NOT_ACCEPTED"
     };
 
     public static string DescribeName(uint transferStatus)

@@ -133,6 +133,8 @@ public sealed partial class BridgeWearStateSource(
     {
         lock (_stateGate)
         {
+            // A stop that cancelled this poll has already reset the state; its reply is dropped.
+            if (_runCts?.IsCancellationRequested == true) return;
             var contextKey = _contextKey;
             // The bridge already reports what is published, so a change waiting for confirmation
             // is dropped as a bounce back.

@@ -86,8 +86,10 @@ public sealed class ConnectionOperationCoordinator
                 var alreadyRunning = ConnectionOperationResult.AlreadyRunning(_activeOperationId, action);
                 progress?.Report(Current);
                 // Not awaited so the method can return while still holding the lock; the log write
-                // runs on its own.
-                WriteFinalLogAsync(alreadyRunning, started, privacyMode);
+                // runs on its own. The running operation's privacy mode is kept for its own entries.
+                var runningPrivacyMode = _log.PrivacyMode;
+                WriteFinalLogAsync(alreadyRunning, started, privacyMode || runningPrivacyMode);
+                _log.PrivacyMode = runningPrivacyMode;
                 return alreadyRunning;
             }
 

@@ -21,11 +21,11 @@ public sealed record EqPreset
     /// </summary>
     public EqPreset Normalize(bool allowBuiltInId = false)
     {
-        var id = Id.Trim();
+        var id = (Id ?? "").Trim();
         if (string.IsNullOrWhiteSpace(id) || (!allowBuiltInId && SoundPresetCatalog.IsBuiltIn(id)))
             id = $"custom-{Guid.NewGuid():N}";
 
-        var name = Name.Trim();
+        var name = (Name ?? "").Trim();
         if (string.IsNullOrWhiteSpace(name))
             name = "Custom preset";
 

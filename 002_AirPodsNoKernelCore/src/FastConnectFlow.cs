@@ -434,7 +434,7 @@ public sealed class FastConnectFlow
             if (!outputActive)
             {
                 return new ConnectAttempt(
-                    Connected: true,
+                    Connected: connect.Success,
                     OutputActive: false,
                     Stale: false,
                     WakeAudioUsed: wakeAudioUsed,
@@ -442,6 +442,15 @@ public sealed class FastConnectFlow
                     FailureReason: string.IsNullOrWhiteSpace(output.ErrorKind) ? "OutputSwitchFailed" : output.ErrorKind,
                     FailureMessage: output.Message);
             }
+        }
+
+        // A failed Connect that left output inactive is a failed attempt, whatever its state.
+        if (!connect.Success && !outputActive)
+        {
+            return ConnectAttempt.Failed(
+                outputEndpointId,
+                string.IsNullOrWhiteSpace(connect.ErrorKind) ? "ConnectFailed" : connect.ErrorKind,
+                connect.Message);
         }
 
         // Reaching here with output inactive is stale only for the listed states. Other inactive

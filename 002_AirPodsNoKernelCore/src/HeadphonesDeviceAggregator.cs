@@ -83,7 +83,8 @@ public static class HeadphonesDeviceAggregator
 
     private static string MergeIdentity(HeadphoneDiscoveryInput item)
     {
-        return DeviceIdentityOwnership.PhysicalKey(item.Key);
+        // Inputs with no key are told apart by their name.
+        return string.IsNullOrWhiteSpace(item.Key) ? "name:" + item.DisplayName.Trim() : DeviceIdentityOwnership.PhysicalKey(item.Key);
     }
 
     /// <summary>

@@ -255,9 +255,14 @@ public sealed class HeadphonesOrchestrator
     private HeadphonesOrchestratorDecision AudioStaleDecision(HeadphonesEventKind eventKind, HeadphonesStateSnapshot snapshot)
     {
         var actions = new List<HeadphonesActionRequest>();
-        // A previous recovery that needed repair, or that used its controlled reconnect and still
-        // failed, is not retried automatically. The user is sent to repair instead.
-        if (snapshot.LastRecoveryResult.RepairRequired ||
+        // Hands-free transport is never auto-recovered. A previous recovery that needed repair, or
+        // that used its controlled reconnect and still failed, is not retried automatically. The
+        // user is sent to repair instead.
+        if (snapshot.HandsFreeActive)
+        {
+            actions.Add(Action(HeadphonesActionKind.ShowRepairAudio, "hands_free_guard", "audio stale"));
+        }
+        else if (snapshot.LastRecoveryResult.RepairRequired ||
             (snapshot.LastRecoveryResult.ControlledReconnectUsed && !snapshot.LastRecoveryResult.Success))
         {
             actions.Add(Action(HeadphonesActionKind.ShowRepairAudio, "show_repair_audio", "prior recovery failed"));

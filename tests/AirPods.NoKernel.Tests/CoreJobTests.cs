@@ -155,23 +155,30 @@ public sealed class CoreJobTests
     {
         var connects = 0;
         var resets = 0;
-        var services = new FastConnectFlowServices
+        FastConnectFlowServices Services(Func<FastConnectStepResult> connect) => new()
         {
-            ConnectAsync = _ => Task.FromResult(++connects == 1 ? FastConnectStepResult.Ok() : FastConnectStepResult.Ok(outputActive: true, outputEndpointId: "ep")),
+            ConnectAsync = _ => Task.FromResult(connect()),
             SwitchOutputAsync = _ => Task.FromResult(FastConnectStepResult.Fail("switch_failed")),
             ResetA2dpAsync = _ => { resets++; return Task.FromResult(FastConnectStepResult.Ok()); },
             DelayAsync = (_, _) => Task.CompletedTask,
             WaitForEndpointChangeAsync = (_, _) => Task.CompletedTask,
             WriteDiagnosticsAsync = (_, _) => Task.CompletedTask,
         };
-        FastConnectFlowResult? result = null;
-        await new ConnectionOperationCoordinator(Path.Combine(TestSupport.NewFolder(), "ops.jsonl")).RunAsync(ConnectionOperationAction.ConnectToThisPc, true, async context =>
+        async Task<FastConnectFlowResult> Run(FastConnectFlowServices services)
         {
-            result = await new FastConnectFlow().RunAsync(context, services, new FastConnectFlowOptions(false, TimeSpan.Zero));
-            return new ConnectionOperationResult(context.OperationId, context.Action, ConnectionOperationState.Success, result.Connected, false, false, null, "", 0, false);
-        });
-        Assert.True(result!.OutputActive);
+            FastConnectFlowResult? result = null;
+            await new ConnectionOperationCoordinator(Path.Combine(TestSupport.NewFolder(), "ops.jsonl")).RunAsync(ConnectionOperationAction.ConnectToThisPc, true, async context =>
+            {
+                result = await new FastConnectFlow().RunAsync(context, services, new FastConnectFlowOptions(false, TimeSpan.Zero));
+                return new ConnectionOperationResult(context.OperationId, context.Action, ConnectionOperationState.Success, result.Connected, false, false, null, "", 0, false);
+            });
+            return result!;
+        }
+        Assert.True((await Run(Services(() => ++connects == 1 ? FastConnectStepResult.Ok() : FastConnectStepResult.Ok(outputActive: true, outputEndpointId: "ep")))).OutputActive);
         Assert.Equal((2, 1), (connects, resets));
+
+        var failed = await Run(Services(() => FastConnectStepResult.Fail("bluetooth_failed")));
+        Assert.Equal((false, "bluetooth_failed"), (failed.Connected, failed.FailureReason));
     }
 
     [Fact]
@@ -198,8 +205,10 @@ public sealed class CoreJobTests
         var cards = HeadphonesDeviceAggregator.Build([
             new HeadphoneDiscoveryInput("k1", "Kitchen speaker", IsPaired: true),
             new HeadphoneDiscoveryInput("k2", "AirPods Pro", IsNearby: true, IsAirPodsCandidate: true),
-            new HeadphoneDiscoveryInput("K2", "AA:BB:CC:DD:EE:FF", IsPaired: true)]);
-        Assert.Equal(2, cards.Length);
+            new HeadphoneDiscoveryInput("K2", "AA:BB:CC:DD:EE:FF", IsPaired: true),
+            new HeadphoneDiscoveryInput("", "Desk speaker"),
+            new HeadphoneDiscoveryInput("", "Car kit")]);
+        Assert.Equal(4, cards.Length);
         Assert.True(cards[0].Recommended && cards[0].IsPaired);
         Assert.Equal("AirPods Pro", HeadphonesDeviceAggregator.AutoSelectCandidate(cards)!.DisplayName);
         Assert.Equal(HeadphonesSetupState.PairedButNotConnected,
@@ -253,6 +262,10 @@ public sealed class CoreJobTests
         Assert.False(result.Success);
         Assert.Single(host.Ran);
         Assert.Equal(result.Decision.Actions[0].Kind, host.Ran[0]);
+
+        var handsFree = snapshot with { WindowsConnected = true, HandsFreeActive = true };
+        Assert.Equal([HeadphonesActionKind.ShowRepairAudio], new HeadphonesOrchestrator(Path.Combine(TestSupport.NewFolder(), "h.jsonl"))
+            .Decide(HeadphonesEventKind.AudioStale, handsFree).Actions.Select(action => action.Kind));
     }
 
     private sealed class OrchestratorHost : IHeadphonesOrchestratorHost
