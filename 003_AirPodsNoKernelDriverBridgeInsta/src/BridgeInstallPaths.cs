@@ -15,14 +15,14 @@ public sealed record BridgeInstallPaths(
 
     /// <summary>
     /// Resume and setup cache folders sit beside the install root, not inside it, so they survive
-    /// replacing the install folder. GetFullPath first, so a relative or trailing-separator root
-    /// still yields a real parent.
+    /// replacing the install folder. GetFullPath and a trimmed trailing separator first, so a
+    /// relative or trailing-separator root still yields a real parent.
     /// </summary>
     public string ResumeRoot =>
-        Path.Combine(Path.GetDirectoryName(Path.GetFullPath(InstallRoot))!, "Bridge.Resume");
+        Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(InstallRoot)))!, "Bridge.Resume");
 
     public string SetupCacheRoot =>
-        Path.Combine(Path.GetDirectoryName(Path.GetFullPath(InstallRoot))!, "Setup");
+        Path.Combine(Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(InstallRoot)))!, "Setup");
 
     public string CachedInstallerPath => Path.Combine(SetupCacheRoot, "EvnoTix.Bridge.Installer.exe");
 

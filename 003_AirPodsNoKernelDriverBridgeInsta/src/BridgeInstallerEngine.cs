@@ -102,7 +102,7 @@ public sealed class BridgeInstallerEngine
                     null);
             return new BridgeInstallPreflightResult(package, probed, null);
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return new BridgeInstallPreflightResult(package, null, Failure(
                 BridgeInstallExitCode.InvalidPackage,
@@ -898,8 +898,9 @@ public sealed class BridgeInstallerEngine
         var files = await _platform.RemoveInstalledFilesAsync(cancellationToken).ConfigureAwait(false);
         // After every other step, so a failure earlier in the order
         // above leaves Installed apps pointing at an install that
-        // still exists to repair from rather than at nothing.
-        await _platform.RemoveUninstallEntryAsync(cancellationToken).ConfigureAwait(false);
+        // still exists to repair from rather than at nothing; an incomplete cleanup keeps it too.
+        if (registration.Ok && files.Ok)
+            await _platform.RemoveUninstallEntryAsync(cancellationToken).ConfigureAwait(false);
         if (!registration.Ok || !files.Ok)
             return Failure(
                 BridgeInstallExitCode.RollbackFailed,
@@ -943,14 +944,14 @@ public sealed class BridgeInstallerEngine
         // A repair that reused the still-trusted current driver must not
         // uninstall that driver when a later payload file or registration
         // step fails. Only roll back the driver when this run actually
-        // installed it and no compatible previous registration exists to
-        // be restored.
+        // installed it and no compatible previous registration that
+        // records a driver is restored.
         var rollback = await _platform.RollbackPackageAsync(staged, CancellationToken.None).ConfigureAwait(false);
         // The driver is uninstalled only when this run installed it and no compatible earlier
-        // registration exists; a reused driver, or one a previous registration still records, is
-        // left in place.
+        // registration records a driver; a reused driver, or one a previous registration still
+        // records, is left in place.
         var driverRollback = driverInstalledThisRun &&
-                             !(previousManifest is { IsCompatible: true, Manifest: not null })
+                             !(previousManifest is { IsCompatible: true, Manifest.HasDriver: true })
             ? await _platform.UninstallDriverAsync(CancellationToken.None).ConfigureAwait(false)
             : InstallerPlatformResult.Success("Driver rollback was not required.");
         // Restore the EARLIER registration (repair case) or remove ours (fresh-install case, where

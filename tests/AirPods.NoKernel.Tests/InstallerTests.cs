@@ -92,6 +92,7 @@ public sealed class InstallerTests
         var entry = await runner.RunAsync("reg.exe", $"query \"HKLM\\{BridgeInstallPaths.UninstallKeyPath}\" /v UninstallString");
         Assert.Contains(paths.CachedInstallerPath, entry.StandardOutput);
         Assert.True(File.Exists(paths.CachedInstallerPath));
+        Assert.Equal(paths.CachedInstallerPath, (paths with { InstallRoot = paths.InstallRoot + Path.DirectorySeparatorChar }).CachedInstallerPath);
         await InstallerResultWriter.PersistAsync(installed, paths);
         Assert.Contains("\"exitCode\": \"success\"", File.ReadAllText(paths.StatusPath));
 
@@ -192,6 +193,12 @@ public sealed class InstallerTests
         Assert.Equal("1", File.ReadAllText(Path.Combine(paths.InstallRoot, "AirPods.NoKernel.Core.dll")));
         Assert.True(BridgeInstallManifestSerializer.Read(paths.ManifestPath).IsCompatible);
         Assert.False(Directory.Exists(paths.InstallRoot + ".staging") || Directory.Exists(paths.InstallRoot + ".backup"));
+
+        var driverPackage = Package(driver: true, version: "3");
+        await Run(engine, "install", "--package", driverPackage, "--enable-test-mode");
+        failures = 0;
+        Assert.Equal("registration", (await Run(engine, "install", "--package", driverPackage, "--accept-certificate")).Stage);
+        Assert.Empty(Directory.EnumerateFiles(Path.Combine(runner.State, "driverstore")));
     }
 
     private sealed class ResumeDoubles : IResumeStateProtector, IResumeTaskService, IAuthenticodeInspector
