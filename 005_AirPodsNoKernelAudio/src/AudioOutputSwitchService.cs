@@ -306,14 +306,15 @@ public sealed class AudioOutputSwitchService
             var candidate = isInput ? after.DefaultInput : after.DefaultOutput;
 
             // Accepts the new default only if it matches the target ID and is Active. Without
-            // exact identity it must also be a strong AirPods match, so an ordinary device chosen
-            // through SwitchToDeviceAsync never verifies in that mode. With exact identity, output
-            // switches must also keep the target's owner device ID; input switches skip that owner
-            // check.
+            // exact identity an AirPods target must still read as a strong AirPods match; an
+            // ordinary device chosen through SwitchToDeviceAsync needs only its ID and state. With
+            // exact identity, output switches must also keep the target's owner device ID; input
+            // switches skip that owner check.
             if (candidate is not null
                 && string.Equals(candidate.EndpointId, target.EndpointId, StringComparison.OrdinalIgnoreCase)
                 && candidate.State == EndpointState.Active
-                && (settings.RequireExactDeviceIdentity || AudioDeviceIdentityResolver.IsStrongAirPodsMatch(candidate))
+                && (settings.RequireExactDeviceIdentity || AudioDeviceIdentityResolver.IsStrongAirPodsMatch(candidate)
+                    || !AudioDeviceIdentityResolver.IsStrongAirPodsMatch(target))
                 && (!settings.RequireExactDeviceIdentity || isInput
                     || candidate.OwnerDeviceId.Equals(target.OwnerDeviceId, StringComparison.OrdinalIgnoreCase)))
             {
@@ -334,20 +335,19 @@ public sealed class AudioOutputSwitchService
                 $"{strategy} backend reported success, but Windows did not confirm the selected endpoint as the default."), cancellationToken).ConfigureAwait(false);
         }
 
-        // Both the previous-default name and the endpoint ID come from the default output, even
-        // for an input switch.
+        // The previous-default name and endpoint ID come from the default of the switched kind.
         return await FinishAsync(settings, new AudioOutputSwitchResult(
             true,
             method,
             target.EndpointId,
             target.SanitizedDisplayName,
-            SafeDisplayName(before.DefaultOutput, settings.PrivacyMode),
+            SafeDisplayName(isInput ? before.DefaultInput : before.DefaultOutput, settings.PrivacyMode),
             SafeDisplayName(verifiedDefault, settings.PrivacyMode),
             true,
             null,
             $"Windows {(isInput ? "input" : "default output")} verified after {method}.",
             DateTimeOffset.UtcNow,
-            before.DefaultOutput?.EndpointId), cancellationToken).ConfigureAwait(false);
+            (isInput ? before.DefaultInput : before.DefaultOutput)?.EndpointId), cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<AudioEndpointIdentityReport> ResolveRawAsync(
