@@ -194,16 +194,16 @@ public sealed class BridgeCommandServer
         using var reader = new StreamReader(server, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 4096, leaveOpen: true);
         var writer = new StreamWriter(server, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)) { AutoFlush = true };
 
-        var line = await ReadBoundedLineAsync(reader, cancellationToken).ConfigureAwait(false);
-        if (line == null)
-        {
-            return;
-        }
-
         BridgeCommandRequest? request = null;
         BridgeCommandResponse response;
         try
         {
+            var line = await ReadBoundedLineAsync(reader, cancellationToken).ConfigureAwait(false);
+            if (line == null)
+            {
+                return;
+            }
+
             request = JsonSerializer.Deserialize<BridgeCommandRequest>(line, BridgeCommandProtocol.JsonOptions);
             // A JSON "null" line deserializes to null and is reported as malformed. An untrusted
             // client still gets its request id and command echoed back, but the request is never
