@@ -155,17 +155,17 @@ public sealed class CoreJobTests
     {
         var connects = 0;
         var resets = 0;
-        FastConnectFlowServices Services(Func<FastConnectStepResult> connect) => new()
+        async Task<FastConnectFlowResult> Run(Func<FastConnectStepResult> connect)
         {
-            ConnectAsync = _ => Task.FromResult(connect()),
-            SwitchOutputAsync = _ => Task.FromResult(FastConnectStepResult.Fail("switch_failed")),
-            ResetA2dpAsync = _ => { resets++; return Task.FromResult(FastConnectStepResult.Ok()); },
-            DelayAsync = (_, _) => Task.CompletedTask,
-            WaitForEndpointChangeAsync = (_, _) => Task.CompletedTask,
-            WriteDiagnosticsAsync = (_, _) => Task.CompletedTask,
-        };
-        async Task<FastConnectFlowResult> Run(FastConnectFlowServices services)
-        {
+            var services = new FastConnectFlowServices
+            {
+                ConnectAsync = _ => Task.FromResult(connect()),
+                SwitchOutputAsync = _ => Task.FromResult(FastConnectStepResult.Fail("switch_failed")),
+                ResetA2dpAsync = _ => { resets++; return Task.FromResult(FastConnectStepResult.Ok()); },
+                DelayAsync = (_, _) => Task.CompletedTask,
+                WaitForEndpointChangeAsync = (_, _) => Task.CompletedTask,
+                WriteDiagnosticsAsync = (_, _) => Task.CompletedTask,
+            };
             FastConnectFlowResult? result = null;
             await new ConnectionOperationCoordinator(Path.Combine(TestSupport.NewFolder(), "ops.jsonl")).RunAsync(ConnectionOperationAction.ConnectToThisPc, true, async context =>
             {
@@ -174,10 +174,10 @@ public sealed class CoreJobTests
             });
             return result!;
         }
-        Assert.True((await Run(Services(() => ++connects == 1 ? FastConnectStepResult.Ok() : FastConnectStepResult.Ok(outputActive: true, outputEndpointId: "ep")))).OutputActive);
+        Assert.True((await Run(() => ++connects == 1 ? FastConnectStepResult.Ok() : FastConnectStepResult.Ok(outputActive: true, outputEndpointId: "ep"))).OutputActive);
         Assert.Equal((2, 1), (connects, resets));
 
-        var failed = await Run(Services(() => FastConnectStepResult.Fail("bluetooth_failed")));
+        var failed = await Run(() => FastConnectStepResult.Fail("bluetooth_failed"));
         Assert.Equal((false, "bluetooth_failed"), (failed.Connected, failed.FailureReason));
     }
 
