@@ -106,7 +106,7 @@ public sealed class AudioEffectsReconnectCoordinator
             // An association that is not available counts as not attached, even if it lists the
             // CLSID.
             return association.Available &&
-                association.Carries("{F224AF94-A525-4587-AC39-4D8055BD8377}");
+                association.Carries(BridgeAudioEffectsManifest.EndpointEffectClsid);
         }
         catch (Exception ex) when (ex is COMException
             or InvalidOperationException

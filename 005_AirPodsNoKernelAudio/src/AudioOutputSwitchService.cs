@@ -366,22 +366,22 @@ public sealed class AudioOutputSwitchService
         await _history.WriteAsync(result, cancellationToken).ConfigureAwait(false);
 
         // Skip the status-file write unless the diagnostics policy allows it; the history log is always written.
-        if (AirPods.NoKernel.Core.ReleaseDiagnosticsPolicy.ShouldWrite(_statusPath))
+        if (ReleaseDiagnosticsPolicy.ShouldWrite(_statusPath))
         {
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_statusPath)!);
-                var json = System.Text.Json.JsonSerializer.Serialize(new
+                var json = JsonSerializer.Serialize(new
                 {
                     result.Success,
-                    Backend = AirPods.NoKernel.Core.ReleaseDiagnosticsPolicy.SafeToken(result.MethodUsed, "unknown"),
+                    Backend = ReleaseDiagnosticsPolicy.SafeToken(result.MethodUsed, "unknown"),
                     result.VerifiedByResolver,
-                    SwitchAction = AirPods.NoKernel.Core.ReleaseDiagnosticsPolicy.SafeToken(result.ErrorKind, "none"),
+                    SwitchAction = ReleaseDiagnosticsPolicy.SafeToken(result.ErrorKind, "none"),
                     result.Timestamp
                 },
                 new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true });
                 await File.WriteAllTextAsync(_statusPath,
-                    AirPods.NoKernel.Core.PrivacySanitizer.SanitizeJson(json, true),
+                    PrivacySanitizer.SanitizeJson(json, true),
                     cancellationToken).ConfigureAwait(false);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or SystemException)

@@ -12,7 +12,7 @@ namespace AirPods.NoKernel.Audio;
 /// </summary>
 public sealed class WindowsAudioEffectsInstalledStateInspector : IAudioEffectsInstalledStateInspector
 {
-    private const string ApoFileName = "EvnoTix.AudioEffects.Apo.dll", ApoClsid = "{F224AF94-A525-4587-AC39-4D8055BD8377}";
+    private const string ApoFileName = "EvnoTix.AudioEffects.Apo.dll", ApoClsid = BridgeAudioEffectsManifest.EndpointEffectClsid;
     private readonly Func<string> _registeredServerPath;
     private readonly Func<ProtectedAudioDgCompatibilitySnapshot> _protectedAudio;
 
@@ -157,7 +157,7 @@ public sealed class WindowsAudioEffectsInstalledStateInspector : IAudioEffectsIn
         try
         {
             using var key = Registry.LocalMachine.OpenSubKey(
-                @"SOFTWARE\Classes\CLSID\{F224AF94-A525-4587-AC39-4D8055BD8377}\InProcServer32", false);
+                $@"SOFTWARE\Classes\CLSID\{ApoClsid}\InProcServer32", false);
             // DoNotExpandEnvironmentNames returns the raw value, and NormalizePath expands it
             // afterward. A missing key or a non-string value yields "".
             return key?.GetValue(null, string.Empty, RegistryValueOptions.DoNotExpandEnvironmentNames) as string ?? "";

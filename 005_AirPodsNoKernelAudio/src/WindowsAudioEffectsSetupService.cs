@@ -66,8 +66,8 @@ public sealed class WindowsAudioEffectsSetupService : IAudioEffectsSetupService
         if (payload.State != AudioEffectsInstallState.NotInstalled || payload.VerifiedPayload is null)
         {
             return Inspection(
-                association.Carries("{F224AF94-A525-4587-AC39-4D8055BD8377}") ? AudioEffectsInstallState.Broken : payload.State,
-                association.Carries("{F224AF94-A525-4587-AC39-4D8055BD8377}")
+                association.Carries(BridgeAudioEffectsManifest.EndpointEffectClsid) ? AudioEffectsInstallState.Broken : payload.State,
+                association.Carries(BridgeAudioEffectsManifest.EndpointEffectClsid)
                     ? "Windows references EvnoTix Sound Enhancements, but the signed app payload cannot verify that installation."
                     : payload.Message,
                 "");
@@ -91,7 +91,7 @@ public sealed class WindowsAudioEffectsSetupService : IAudioEffectsSetupService
                 RequiresProtectedAudioOptIn = true,
                 InstalledComponentVersion = version,
                 ProtectedAudioOwnedByEvnoTix = protectedAudio.OwnedByEvnoTix
-                    || association.Carries("{F224AF94-A525-4587-AC39-4D8055BD8377}"),
+                    || association.Carries(BridgeAudioEffectsManifest.EndpointEffectClsid),
                 AttachedEndpointIds = protectedAudio.AttachedEndpointIds,
             };
     }
@@ -248,7 +248,7 @@ public sealed class WindowsAudioEffectsSetupService : IAudioEffectsSetupService
             // Removal is skipped unless the endpoint carries the component or protected-audio
             // state is owned and lists this endpoint; the skip still returns Removed so callers
             // treat the output as clean.
-            if (!association.Carries("{F224AF94-A525-4587-AC39-4D8055BD8377}")
+            if (!association.Carries(BridgeAudioEffectsManifest.EndpointEffectClsid)
                 && !(inspection.ProtectedAudioOwnedByEvnoTix
                     && inspection.AttachedEndpointIds.Contains(endpointId, StringComparer.OrdinalIgnoreCase)))
             {
