@@ -147,10 +147,10 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
     {
         // Capability bit 0x0400 gates both the battery and the case queries, because both read the
         // same battery status structure.
-        _supportsBatteryStatus = (versionInfo.Capabilities & 0x0400) != 0;
+        _supportsBatteryStatus = (versionInfo.Capabilities & AapBridgeBatteryConstants.CapBatteryStatus) != 0;
         // Noise control is on if any one of three things holds: the constructor override,
         // capability bit 0x0002, or a driver version of 0.10.1 or later.
-        _noiseCommandsSupported = _noiseCommandsOverride || ((versionInfo.Capabilities & 0x0002) != 0) || IsNoiseControlDriverVersion(versionInfo);
+        _noiseCommandsSupported = _noiseCommandsOverride || ((versionInfo.Capabilities & AapBridgeBatteryConstants.CapNoiseControl) != 0) || IsNoiseControlDriverVersion(versionInfo);
         _capabilities = MapCapabilities(versionInfo.Capabilities);
         if (_noiseCommandsSupported && !_capabilities.Contains("NoiseControl"))
         {
@@ -197,7 +197,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
             // status 0.
             var canHandleCommands = selectedInterfaceReady
                 && (lastAclStatus == 0
-                    || (chosen is not null && SupportsNotificationTransport(chosen.Version) && lastAclStatus == 0xC00000B5));
+                    || (chosen is not null && SupportsNotificationTransport(chosen.Version) && lastAclStatus == AapTransferStatusMapper.NtStatusIoTimeout));
 
             return new BridgeAapReadinessResult(
                 DriverLoaded: _driverLoaded,
@@ -333,7 +333,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
 
             var request = new AapBridgeSetNoiseMode
             {
-                AbiVersion = 7,
+                AbiVersion = AapBridgeBatteryConstants.AbiVersion,
                 Mode = MapToNativeNoiseMode(mode),
                 Flags = 0,
                 Reserved = 0,
@@ -360,7 +360,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
             var lastAclStatus = hasStatus ? (int)extended.LastAclTransferStatus : -1;
             // The stall status triggers exactly one close, settle, reselect and retry sequence. If
             // the retry fails too, the result is aap_session_not_ready, not a further loop.
-            if (lastAclStatus == unchecked((int)0xC00000B5))
+            if (lastAclStatus == unchecked((int)AapTransferStatusMapper.NtStatusIoTimeout))
             {
                 // extended.Psm is only meaningful when hasStatus is true. That is always the case
                 // here, because a status is needed to reach the stall branch.
@@ -404,7 +404,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
 
         var config = new AapBridgeTransportConfig
         {
-            AbiVersion = 7,
+            AbiVersion = AapBridgeBatteryConstants.AbiVersion,
             Psm = psm,
             Flags = 0,
             Reserved = 0
@@ -443,7 +443,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
             var result = QueryBatteryOnce(selectedDeviceId, map, validate);
             // Recovery runs only for the stall status 0xC00000B5. Results without diagnostics
             // (null) never match it and are returned as they are.
-            if (result.Diagnostics?.TransferStatus != 0xC00000B5)
+            if (result.Diagnostics?.TransferStatus != AapTransferStatusMapper.NtStatusIoTimeout)
             {
                 return result;
             }
@@ -502,8 +502,8 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
 
         var status = new AapBridgeBatteryStatus
         {
-            AbiVersion = 7,
-            TimeoutMs = 1500,
+            AbiVersion = AapBridgeBatteryConstants.AbiVersion,
+            TimeoutMs = AapBridgeBatteryConstants.DefaultTimeoutMs,
             RawData = new byte[64]
         };
 
@@ -561,7 +561,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
         try
         {
             var result = QueryCaseOnce(selectedDeviceId);
-            if (result.Diagnostics?.TransferStatus != 0xC00000B5)
+            if (result.Diagnostics?.TransferStatus != AapTransferStatusMapper.NtStatusIoTimeout)
             {
                 return result;
             }
@@ -617,8 +617,8 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
 
         var status = new AapBridgeBatteryStatus
         {
-            AbiVersion = 7,
-            TimeoutMs = 1500,
+            AbiVersion = AapBridgeBatteryConstants.AbiVersion,
+            TimeoutMs = AapBridgeBatteryConstants.DefaultTimeoutMs,
             RawData = new byte[64]
         };
 
@@ -646,7 +646,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
 
         // Bit 4 of ValidMask marks the case field. Without it the result still carries an Unknown
         // state, so callers can tell "not exposed" apart from a transport failure.
-        if ((status.ValidMask & 4u) == 0)
+        if ((status.ValidMask & AapBridgeBatteryConstants.BatteryComponentCase) == 0)
         {
             sw.Stop();
             var result = new BridgeCaseResult(BridgeCaseState.Unknown, "driver_unavailable");
@@ -772,7 +772,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
                 handle,
                 new AapBridgeTransportConfig
                 {
-                    AbiVersion = 7,
+                    AbiVersion = AapBridgeBatteryConstants.AbiVersion,
                     Psm = DefaultAapPsm
                 },
                 out _);
@@ -807,12 +807,12 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
     private static IReadOnlyList<string> MapCapabilities(uint capabilities)
     {
         var result = new List<string>();
-        if ((capabilities & 0x0002) != 0)
+        if ((capabilities & AapBridgeBatteryConstants.CapNoiseControl) != 0)
         {
             result.Add("NoiseControl");
         }
 
-        if ((capabilities & 0x0400) != 0)
+        if ((capabilities & AapBridgeBatteryConstants.CapBatteryStatus) != 0)
         {
             result.Add("ExactBattery");
             // Both bits of 0x0088 must be set. With 0x0400 and only one of them, the result is
@@ -860,7 +860,7 @@ public sealed class DeviceIoControlTransport : IDriverTransport, IDisposable
     {
         // The notification transport requires ABI 7 together with both bits of 0x0088. With only
         // one of those bits, the legacy polling paths are used.
-        return version.AbiVersion == 7
+        return version.AbiVersion == AapBridgeBatteryConstants.AbiVersion
             && (version.Capabilities & 0x0088) == 0x0088;
     }
 

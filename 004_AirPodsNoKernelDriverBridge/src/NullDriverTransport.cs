@@ -34,7 +34,7 @@ public sealed class NullDriverTransport : IDriverTransport
             ReadyInterfaceCount: 0,
             SelectedInterfaceReady: false,
             AapSessionReady: false,
-            LastTransferStatus: unchecked((uint)-1),
+            LastTransferStatus: uint.MaxValue,
             LastTransferStatusName: "unset_or_unknown",
             RecommendedAction: "reinstall driver only if no interfaces found");
 

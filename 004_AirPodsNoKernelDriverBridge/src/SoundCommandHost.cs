@@ -357,7 +357,7 @@ public sealed partial class SoundCommandHost
         var raw = request.GetPayload("ktap");
 
         // Reject oversized input before decoding into the fixed-size buffer.
-        var buffer = new byte[316];
+        var buffer = new byte[KtapCodec.MaximumPayloadLength];
         if (string.IsNullOrEmpty(raw)
             || raw.Length > 424
             || !Convert.TryFromBase64String(raw, buffer, out var length)
