@@ -47,7 +47,7 @@ public sealed class AapNotificationState
                 AapMessage.Opcodes.NoiseControlStatus when frame.Length == 11 &&
                     frame[6] == AapMessage.NoiseCharacteristic &&
                     frame[8..11].SequenceEqual(new byte[] { 0x00, 0x00, 0x00 }) =>
-                    (_noise = NoiseModeFromWire(frame[7])) is { } acceptedNoise,
+                    (_noise = NoiseModeFromWire(frame[7])) is not null,
                 _ => false
             };
         }

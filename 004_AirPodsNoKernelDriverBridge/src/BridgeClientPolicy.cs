@@ -181,7 +181,7 @@ public sealed class WindowsBridgeClientVerifier : IBridgeClientVerifier
     {
         // A null identity is passed on as it is, and the policy refuses it unless any client is
         // trusted.
-        var client = Core.PipePeerIdentityReader.TryReadClient(connection);
+        var client = PipePeerIdentityReader.TryReadClient(connection);
         var verdict = _policy.Evaluate(client);
         if (!verdict.Trusted)
         {

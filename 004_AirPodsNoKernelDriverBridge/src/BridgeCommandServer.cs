@@ -22,7 +22,7 @@ public sealed class BridgeCommandServer
     private static string ReadBridgeVersion()
     {
         var assembly = typeof(BridgeCommandServer).Assembly;
-        var informational = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        var informational = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         // Uses the informational version when the assembly has one, then the assembly version,
         // then "0.0.0".
         var value = informational ?? assembly.GetName().Version?.ToString() ?? "0.0.0";
@@ -49,7 +49,7 @@ public sealed class BridgeCommandServer
     {
         _backend = backend;
         _protocolVersion = protocolVersion;
-        _pipeName = pipeName ?? "AirPodsControlCenter.DriverBridge";
+        _pipeName = pipeName ?? BridgeCommandProtocol.PipeName;
         _shutdownRequested = shutdownRequested;
         _sound = sound;
         _clientVerifier = clientVerifier;
@@ -508,7 +508,7 @@ public sealed class BridgeCommandServer
     {
         // The initial capacity is 4096 characters. The buffer grows as needed, up to the 16 KB
         // limit enforced below.
-        var result = new StringBuilder(Math.Min(4096, 16 * 1024));
+        var result = new StringBuilder(Math.Min(4096, BridgeCommandProtocol.MaximumRequestCharacters));
         var buffer = new char[512];
         while (true)
         {
@@ -533,7 +533,7 @@ public sealed class BridgeCommandServer
                 // The check runs before each append, so the line holds at most 16 * 1024 = 16384
                 // characters. The next non-newline character throws, and the caller reports it as
                 // malformed_request.
-                if (result.Length >= 16 * 1024)
+                if (result.Length >= BridgeCommandProtocol.MaximumRequestCharacters)
                 {
                     throw new InvalidDataException("Bridge request exceeds the 16 KB limit.");
                 }

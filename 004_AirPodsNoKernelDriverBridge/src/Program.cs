@@ -4,16 +4,15 @@ using AirPods.NoKernel.Audio;
 using AirPods.NoKernel.Core;
 using AirPods.NoKernel.DriverBridge;
 
-AirPods.NoKernel.DriverBridge.BridgeRuntime.AttachToParentConsole();
+BridgeRuntime.AttachToParentConsole();
 
 var json = new JsonSerializerOptions(JsonSerializerDefaults.Web) { WriteIndented = true };
 // Enums are written as camelCase strings, and integer values are still accepted when reading.
 json.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase, allowIntegerValues: true));
 
-var argumentList = args;
-var command = argumentList.Length == 0 ? "start" : argumentList[0].ToLowerInvariant();
+var command = args.Length == 0 ? "start" : args[0].ToLowerInvariant();
 var statusPath = GetOption("--path") ?? DriverBridgeStatusPaths.ResolveWritableDefaultPath();
-var pipeName = GetOption("--pipe") ?? "AirPodsControlCenter.DriverBridge";
+var pipeName = GetOption("--pipe") ?? BridgeCommandProtocol.PipeName;
 var selectedDevice = GetOption("--device") ?? "";
 var protocol = GetOption("--protocol") ?? BridgeProtocol.DefaultProtocolVersion;
 var driverLoaded = !HasFlag("--no-driver");
@@ -22,7 +21,7 @@ var deviceSupported = !HasFlag("--unsupported-device");
 var supportedDeviceIds = string.IsNullOrWhiteSpace(selectedDevice) ? [] : new[] { selectedDevice };
 // With no arguments the helper runs as the installed bridge on the real backend. Any explicit
 // command, including "start", uses the simulation backend unless --backend says otherwise.
-var backendName = GetOption("--backend")?.ToLowerInvariant() ?? (argumentList.Length == 0 ? "real" : "simulation");
+var backendName = GetOption("--backend")?.ToLowerInvariant() ?? (args.Length == 0 ? "real" : "simulation");
 
 switch (command)
 {
@@ -61,10 +60,9 @@ switch (command)
 
 async Task RunAsync()
 {
-    bool createdNew;
     // This named mutex allows one running bridge per session. A second start reports
     // alreadyRunning with ok=true and exits without touching the status file or the pipe.
-    using var instance = new Mutex(initiallyOwned: true, @"Local\EvnoTix.Bridge.Instance", out createdNew);
+    using var instance = new Mutex(initiallyOwned: true, @"Local\EvnoTix.Bridge.Instance", out var createdNew);
     if (!createdNew)
     {
         WriteJson(new { ok = true, command = "start", alreadyRunning = true });
@@ -95,7 +93,7 @@ async Task RunAsync()
         AapDeviceInterfaceGate.MarkArrived);
     var trustAnyClient = HasFlag("--trust-any-client");
     // Clients are checked against this executable's own path unless --trust-any-client is set.
-    var policy = new BridgeClientPolicy(System.Environment.ProcessPath, null, trustAnyClient);
+    var policy = new BridgeClientPolicy(Environment.ProcessPath, null, trustAnyClient);
     var server = new BridgeCommandServer(
         backend,
         protocol,
@@ -108,7 +106,7 @@ async Task RunAsync()
         sound: CreateSoundHost(),
         clientVerifier: new WindowsBridgeClientVerifier(
             policy,
-            onRefused: (verdict, client) => log.Write($"refused client={System.IO.Path.GetFileName(client?.ImagePath ?? "unknown")} packaged={client?.IsPackaged ?? false} reason={verdict.Reason}")));
+            onRefused: (verdict, client) => log.Write($"refused client={Path.GetFileName(client?.ImagePath ?? "unknown")} packaged={client?.IsPackaged ?? false} reason={verdict.Reason}")));
 
     Console.WriteLine("EvnoTix DriverBridge (" + backendName + ") " + BridgeCommandServer.BridgeVersion);
     Console.WriteLine("  status:   " + status.StatusPath);
@@ -280,11 +278,11 @@ string? GetOption(string name)
 {
     // The scan stops one short of the end, so an option given last with no value reads as null.
     // The first match wins, and the next token is taken as the value even when it is another flag.
-    for (var i = 0; i < argumentList.Length - 1; i++)
+    for (var i = 0; i < args.Length - 1; i++)
     {
-        if (argumentList[i].Equals(name, StringComparison.OrdinalIgnoreCase))
+        if (args[i].Equals(name, StringComparison.OrdinalIgnoreCase))
         {
-            return argumentList[i + 1];
+            return args[i + 1];
         }
     }
 
@@ -292,7 +290,7 @@ string? GetOption(string name)
 }
 // This matches the name anywhere in the arguments, including where it appears as the value of
 // another option.
-bool HasFlag(string name) => argumentList.Contains(name, StringComparer.OrdinalIgnoreCase);
+bool HasFlag(string name) => args.Contains(name, StringComparer.OrdinalIgnoreCase);
 // A missing or unparsable value returns the fallback unchanged, with no range check here.
 int GetInt(string name, int fallback) => int.TryParse(GetOption(name), out var value) ? value : fallback;
 
@@ -322,7 +320,7 @@ DriverBridgeHost CreateHost() => new DriverBridgeHost(CreateBackend(), statusPat
 string? ResolveSoundRoot()
 {
     if (HasFlag("--no-sound")) return null;
-    return System.IO.Path.GetFullPath(GetOption("--sound-root") ?? SoundInstallLocations.BridgePayloadRoot);
+    return Path.GetFullPath(GetOption("--sound-root") ?? SoundInstallLocations.BridgePayloadRoot);
 }
 
 SoundCommandHost? CreateSoundHost()
