@@ -483,7 +483,7 @@ public sealed class BridgeInstallerEngine
                 restartRequired ? InstallerStage.RestartRequired : InstallerStage.Complete,
                 restartRequired ? "One more restart is required" : "EvnoTix Bridge is ready",
                 restartRequired ? 96 : 100);
-            var ready = new BridgeInstallResult(
+            return new BridgeInstallResult(
                 true,
                 restartRequired ? BridgeInstallExitCode.RestartRequired : BridgeInstallExitCode.Success,
                 "complete",
@@ -497,7 +497,6 @@ public sealed class BridgeInstallerEngine
                 _platform.Paths.LogPath,
                 restartRequired,
                 manifest);
-            return ready;
         }
         catch (Exception ex)
         {
@@ -695,7 +694,7 @@ public sealed class BridgeInstallerEngine
         // The earlier sound component is read from the component list, while the driver is read
         // from HasDriver.
         if (previous.Components.Contains("sound", StringComparer.OrdinalIgnoreCase) && !package.HasSound)
-            keep.Add(("sound-enhancements", "sound"));
+            keep.Add((BridgePackageLayout.SoundDirectoryName, "sound"));
 
         foreach (var (folder, component) in keep)
         {

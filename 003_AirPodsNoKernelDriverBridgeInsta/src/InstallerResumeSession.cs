@@ -18,7 +18,7 @@ public sealed record InstallerResumeState
     public const int CurrentSchemaVersion = 1;
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
-    public string ProductVersion { get; init; } = "0.1.0-alpha.1";
+    public string ProductVersion { get; init; } = BridgeInstallerEngine.ProductVersion;
     public required string Nonce { get; init; }
     public required string UserSid { get; init; }
     public required BridgeInstallerCommand Command { get; init; }

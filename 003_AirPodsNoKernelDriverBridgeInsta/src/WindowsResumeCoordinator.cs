@@ -156,7 +156,7 @@ public sealed class WindowsResumeCoordinator : IResumeCoordinator
             InstallerResumeState? state = JsonSerializer.Deserialize<InstallerResumeState>(decrypted, JsonOptions);
             // Only schema version 1 is accepted. A null result from JSON "null" is rejected in the
             // same check.
-            if (state is null || state.SchemaVersion != 1)
+            if (state is null || state.SchemaVersion != InstallerResumeState.CurrentSchemaVersion)
                 return InstallerResumeLoadResult.Failure("The saved installation session is not compatible.");
             // The stored paths must equal the ones derived from the token, so an edited state file
             // cannot point the resume at other locations.
