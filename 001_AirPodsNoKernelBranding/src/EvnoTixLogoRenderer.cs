@@ -77,8 +77,8 @@ internal static class EvnoTixLogoRenderer
         // 10.2.
         var radius = squircleSide * (38.0 / 238.0);
         var gradient = new LinearGradientBrush(
-            ColorFromHex("#A78BFA"),
-            ColorFromHex("#67E8F9"),
+            EvnoTixLogoPalette.Purple,
+            EvnoTixLogoPalette.Cyan,
             new Point(0, 0),
             new Point(1, 1));
         // Index 1 places this stop between the start and end stops, so it becomes a mid-tone at 58
