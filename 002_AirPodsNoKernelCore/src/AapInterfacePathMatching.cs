@@ -41,7 +41,7 @@ public static class AapInterfacePathMatching
 
         // Devcache-matched IDs often carry no .X1 suffix while the live
         // interface does (or vice versa); interface ownership is decided by
-        // the address key, not by exact string equality (M3-P3).
+        // the address key, not by exact string equality.
         var pathKey = DeviceIdentityOwnership.BluetoothKey(path);
         var selectedKey = DeviceIdentityOwnership.BluetoothKey(selectedDeviceId);
         // Falls back to case-insensitive whole-string equality only when either side has no

@@ -49,22 +49,22 @@ public static class BiquadDesigner
         // clamped to at most 1 the term is never below 2 anyway.
         var beta = Math.Sqrt(amplitude) * Math.Sqrt(Math.Max(0,
             (amplitude + 1 / amplitude) * (1 / slope - 1) + 2));
-        var apcc = amplitude + 1;
-        var amcc = amplitude - 1;
+        var amplitudePlusOne = amplitude + 1;
+        var amplitudeMinusOne = amplitude - 1;
         if (type == EqFilterType.LowShelf) return Normalize(
-            amplitude * (apcc - amcc * cosine + beta * sine),
-            2 * amplitude * (amcc - apcc * cosine),
-            amplitude * (apcc - amcc * cosine - beta * sine),
-            apcc + amcc * cosine + beta * sine,
-            -2 * (amcc + apcc * cosine),
-            apcc + amcc * cosine - beta * sine);
+            amplitude * (amplitudePlusOne - amplitudeMinusOne * cosine + beta * sine),
+            2 * amplitude * (amplitudeMinusOne - amplitudePlusOne * cosine),
+            amplitude * (amplitudePlusOne - amplitudeMinusOne * cosine - beta * sine),
+            amplitudePlusOne + amplitudeMinusOne * cosine + beta * sine,
+            -2 * (amplitudeMinusOne + amplitudePlusOne * cosine),
+            amplitudePlusOne + amplitudeMinusOne * cosine - beta * sine);
         return Normalize(
-            amplitude * (apcc + amcc * cosine + beta * sine),
-            -2 * amplitude * (amcc + apcc * cosine),
-            amplitude * (apcc + amcc * cosine - beta * sine),
-            apcc - amcc * cosine + beta * sine,
-            2 * (amcc - apcc * cosine),
-            apcc - amcc * cosine - beta * sine);
+            amplitude * (amplitudePlusOne + amplitudeMinusOne * cosine + beta * sine),
+            -2 * amplitude * (amplitudeMinusOne + amplitudePlusOne * cosine),
+            amplitude * (amplitudePlusOne + amplitudeMinusOne * cosine - beta * sine),
+            amplitudePlusOne - amplitudeMinusOne * cosine + beta * sine,
+            2 * (amplitudeMinusOne - amplitudePlusOne * cosine),
+            amplitudePlusOne - amplitudeMinusOne * cosine - beta * sine);
     }
 
     /// <summary>
