@@ -11,7 +11,7 @@ public static class BatteryPersistence
     {
         // Returns a copy and leaves the stored device unchanged. A part with no percent keeps its
         // old value and timestamp, so one missing earbud does not erase the last known reading.
-        var copy = device with
+        return device with
         {
             LastBatteryLeftPercent = snapshot.Left.Percent ?? device.LastBatteryLeftPercent,
             LastBatteryRightPercent = snapshot.Right.Percent ?? device.LastBatteryRightPercent,
@@ -22,7 +22,6 @@ public static class BatteryPersistence
             // The overall timestamp moves only when at least one part reported a percent.
             LastBatteryUtc = HasAnyPercent(snapshot) ? nowUtc : device.LastBatteryUtc
         };
-        return copy;
     }
 
     private static DateTimeOffset? PartTimestamp(

@@ -100,8 +100,8 @@ public static class ConnectionLiveStateEvaluator
 
         // Evidence counts only inside the window and never when its time is unset or later than
         // now; an entry 5001 ms old with the 5 s default is stale.
-        static bool IsFresh(DateTimeOffset asOf, DateTimeOffset now, TimeSpan w) =>
-            asOf != default && now - asOf <= w && now >= asOf;
+        static bool IsFresh(DateTimeOffset asOf, DateTimeOffset now, TimeSpan freshnessWindow) =>
+            asOf != default && now - asOf <= freshnessWindow && now >= asOf;
 
         // An unset time reports long.MaxValue so it sorts as oldest, and clock skew that puts
         // evidence in the future reports 0 rather than a negative age.
