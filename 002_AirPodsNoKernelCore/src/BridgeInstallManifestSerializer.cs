@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace AirPods.NoKernel.Core;
 
-public static partial class BridgeInstallManifestSerializer
+public static class BridgeInstallManifestSerializer
 {
     public static string Serialize(BridgeInstallManifest manifest)
     {

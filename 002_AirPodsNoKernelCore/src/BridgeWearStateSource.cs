@@ -1,6 +1,6 @@
 namespace AirPods.NoKernel.Core;
 
-public sealed partial class BridgeWearStateSource(
+public sealed class BridgeWearStateSource(
     IDriverBridgeCommandClient client,
     Func<(bool Connected, bool Eligible, bool Preferred, string DeviceId)> context,
     Func<bool>? emitWear = null,

@@ -4,7 +4,7 @@ namespace AirPods.NoKernel.Core;
 
 public sealed record CaseSourceOutcome(BridgeCaseState State, FeatureSource Source, bool FromDriver, string StatusMessage);
 
-public sealed partial class DriverFeatureCoordinator
+public sealed class DriverFeatureCoordinator
 {
     private readonly IDriverBridgeCommandClient _commands;
     private readonly Func<TimeSpan, CancellationToken, Task> _delay;
