@@ -9,7 +9,7 @@ namespace AirPods.NoKernel.DriverBridge;
 /// setup commands fail typed whenever setup is unavailable on this build,
 /// and the <c>soundSetup</c> feature is only advertised while it is.
 /// </summary>
-public sealed partial class SoundCommandHost
+public sealed class SoundCommandHost
 {
     /// <summary>How long one setup-availability probe stays current before
     /// the next request re-runs it.
