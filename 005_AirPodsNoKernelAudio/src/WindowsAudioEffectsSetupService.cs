@@ -343,7 +343,7 @@ public sealed record VerifiedSoundEnhancementsPayload(
     public string ComponentVersion { get; init; } = "";
 }
 
-public partial class SoundEnhancementsPayloadInspector
+public class SoundEnhancementsPayloadInspector
 {
     private const string SigningProfile = "unsigned-protected-audio-opt-in";
     private const string TargetingProfile = "selected-endpoint-registry";
