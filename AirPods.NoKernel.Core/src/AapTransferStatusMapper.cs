@@ -33,17 +33,15 @@ public static class AapTransferStatusMapper
 
     public static string DescribeName(uint transferStatus)
     {
-        // The mask leaves a uint unchanged, so the key equals the input.
-        var key = transferStatus & 0xFFFFFFFFu;
-        if (KnownNames.TryGetValue(key, out var name))
+        if (KnownNames.TryGetValue(transferStatus, out var name))
         {
             return name;
         }
 
         // All bits set is treated as a status that was never written, not as a real NTSTATUS.
-        return key == 0xFFFFFFFFu
+        return transferStatus == uint.MaxValue
             ? "unset_or_unknown"
-            : $"NTSTATUS_0x{key:X8}";
+            : $"NTSTATUS_0x{transferStatus:X8}";
     }
 
     /// <summary>
