@@ -37,4 +37,3 @@ public interface IAudioEffectsAttachment
     AudioEffectsAttachResult Detach(string endpointId, string expectedPnpInstanceId)
         => Detach(endpointId);
 }
-#pragma warning restore CA1416

@@ -1,4 +1,3 @@
-#pragma warning disable CA1416 // Windows-only Audio Effects OS service wrapper project.
 namespace AirPods.NoKernel.Core;
 
 public sealed class WearTransitionCoordinator
