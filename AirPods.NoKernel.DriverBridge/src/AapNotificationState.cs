@@ -119,7 +119,7 @@ public sealed class AapNotificationState
                     : BridgeWearState.BothInEar;
         _wear = new BridgeWearResult(state, "driver")
         {
-            EvidenceKind = "aap_06",
+            EvidenceKind = BridgeWearResult.EarDetectionEvidence,
             SampleId = ++_sequence,
             ConnectionGeneration = _generation,
             CapturedAtUtc = receivedAt,
