@@ -36,8 +36,8 @@ public static class BatteryDisplayPolicy
         // timestamp of its own.
         var left = ForDisplay(snapshot.Left, snapshot.UpdatedAt, nowUtc, maxAge, out var leftStale, out var leftLive);
         var right = ForDisplay(snapshot.Right, snapshot.UpdatedAt, nowUtc, maxAge, out var rightStale, out var rightLive);
-        var caseGen = ForDisplay(snapshot.Case, snapshot.UpdatedAt, nowUtc, maxAge, out var caseStale, out var caseLive);
-        var normalized = new BatterySnapshot(left, right, caseGen, snapshot.UpdatedAt);
+        var casePart = ForDisplay(snapshot.Case, snapshot.UpdatedAt, nowUtc, maxAge, out var caseStale, out var caseLive);
+        var normalized = new BatterySnapshot(left, right, casePart, snapshot.UpdatedAt);
         return new BatteryDisplaySnapshot(
             normalized,
             HasFreshValue: leftLive || rightLive || caseLive,
