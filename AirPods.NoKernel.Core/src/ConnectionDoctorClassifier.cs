@@ -1,5 +1,3 @@
-using AirPods.NoKernel.Core;
-
 namespace AirPods.NoKernel.Core;
 
 /// <summary>
