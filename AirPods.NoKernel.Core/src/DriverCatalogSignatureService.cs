@@ -32,7 +32,7 @@ public sealed class DriverCatalogSignatureService
             var text = result.StandardOutput.Trim(); var status = text; string? statusMessage = null, subject = null, thumbprint = null;
             // If the output is not JSON, the catch uses the raw stdout plus stderr as the status.
             // Any text other than Valid or NotSigned then becomes Invalid.
-            try { using var document = JsonDocument.Parse(text); var root = document.RootElement; status = root.TryGetProperty("status", out var s) ? s.GetString() ?? "" : ""; statusMessage = root.TryGetProperty("statusMessage", out var m) ? m.GetString() : null; subject = root.TryGetProperty("signerSubject", out var sb) ? sb.GetString() : null; thumbprint = root.TryGetProperty("thumbprint", out var tp) ? tp.GetString() : null; }
+            try { using var document = JsonDocument.Parse(text); var root = document.RootElement; status = root.TryGetProperty("status", out var statusElement) ? statusElement.GetString() ?? "" : ""; statusMessage = root.TryGetProperty("statusMessage", out var messageElement) ? messageElement.GetString() : null; subject = root.TryGetProperty("signerSubject", out var subjectElement) ? subjectElement.GetString() : null; thumbprint = root.TryGetProperty("thumbprint", out var thumbprintElement) ? thumbprintElement.GetString() : null; }
             catch (JsonException) { status = (result.StandardOutput + result.StandardError).Trim(); }
             // PowerShell statuses such as HashMismatch, UnknownError or NotTrusted all map to
             // Invalid here.

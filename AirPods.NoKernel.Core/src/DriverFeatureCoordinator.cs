@@ -55,7 +55,7 @@ public sealed class DriverFeatureCoordinator
             return new NoiseModeOutcome(false, BridgeNoiseMode.Unknown, FeatureSource.Unavailable, UnavailableMessage(noise), CapabilityErrorKind(noise));
         }
 
-        var response = await _commands.SendAsync("getNoiseMode", deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var response = await _commands.SendAsync(BridgeCommands.GetNoiseMode, deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!response.Ok)
         {
             return new NoiseModeOutcome(false, BridgeNoiseMode.Unknown, FeatureSource.Unavailable, DriverErrorText(response.Response.ErrorKind), response.Response.ErrorKind);
@@ -71,7 +71,7 @@ public sealed class DriverFeatureCoordinator
 
     private async Task<BridgeNoiseMode> ReadReportedNoiseModeAsync(string deviceId, CancellationToken cancellationToken)
     {
-        var response = await _commands.SendAsync("getNoiseMode", deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var response = await _commands.SendAsync(BridgeCommands.GetNoiseMode, deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
         return response.Ok ? response.Response.ReadResult<BridgeNoiseModeResult>()?.Mode ?? BridgeNoiseMode.Unknown : BridgeNoiseMode.Unknown;
     }
 
@@ -91,7 +91,7 @@ public sealed class DriverFeatureCoordinator
         for (var attempt = 1; attempt <= CommandRetryAttempts; attempt++)
         {
             set = await _commands.SendAsync(
-                "setNoiseMode",
+                BridgeCommands.SetNoiseMode,
                 deviceId,
                 new Dictionary<string, string?>
                 {
@@ -170,7 +170,7 @@ public sealed class DriverFeatureCoordinator
             return new ConversationOutcome(false, false, FeatureSource.Unavailable, message, CapabilityErrorKind(conversation));
         }
 
-        var response = await _commands.SendAsync("getConversationAwareness", deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var response = await _commands.SendAsync(BridgeCommands.GetConversationAwareness, deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!response.Ok)
         {
             return new ConversationOutcome(false, false, FeatureSource.Unavailable, DriverErrorText(response.Response.ErrorKind), response.Response.ErrorKind);
@@ -191,7 +191,7 @@ public sealed class DriverFeatureCoordinator
             return new ConversationOutcome(false, false, FeatureSource.Unavailable, message, CapabilityErrorKind(conversation));
         }
 
-        var response = await _commands.SendAsync("setConversationAwareness", deviceId, new Dictionary<string, string?>
+        var response = await _commands.SendAsync(BridgeCommands.SetConversationAwareness, deviceId, new Dictionary<string, string?>
         {
             ["enabled"] = enabled ? "true" : "false"
         }, cancellationToken).ConfigureAwait(false);
@@ -200,7 +200,7 @@ public sealed class DriverFeatureCoordinator
             return new ConversationOutcome(false, false, FeatureSource.Unavailable, DriverErrorText(response.Response.ErrorKind), response.Response.ErrorKind);
         }
 
-        var verify = await _commands.SendAsync("getConversationAwareness", deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var verify = await _commands.SendAsync(BridgeCommands.GetConversationAwareness, deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
         if (!verify.Ok)
         {
             return new ConversationOutcome(false, false, FeatureSource.Unavailable, "Command failed (could not verify).", verify.Response.ErrorKind);
@@ -223,7 +223,7 @@ public sealed class DriverFeatureCoordinator
         // snapshot passed in, never to Unknown.
         if (battery.State == CapabilityState.AvailableViaDriver)
         {
-            var response = await _commands.SendAsync("getBattery", deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
+            var response = await _commands.SendAsync(BridgeCommands.GetBattery, deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
             var driver = response.Ok ? response.Response.ReadResult<BridgeBatteryResult>() : null;
             // A result with no usable values is treated like a failure, so the BLE estimate is
             // used rather than an empty driver reading.
@@ -252,7 +252,7 @@ public sealed class DriverFeatureCoordinator
     {
         if (wear.State == CapabilityState.AvailableViaDriver)
         {
-            var response = await _commands.SendAsync("getWearState", deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
+            var response = await _commands.SendAsync(BridgeCommands.GetWearState, deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
             var driver = response.Ok ? response.Response.ReadResult<BridgeWearResult>() : null;
             // Unknown from the driver counts as no answer, and the fallback then says wear is
             // Unknown.
@@ -279,7 +279,7 @@ public sealed class DriverFeatureCoordinator
     {
         if (caseState.State == CapabilityState.AvailableViaDriver)
         {
-            var response = await _commands.SendAsync("getCaseState", deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
+            var response = await _commands.SendAsync(BridgeCommands.GetCaseState, deviceId, cancellationToken: cancellationToken).ConfigureAwait(false);
             var driver = response.Ok ? response.Response.ReadResult<BridgeCaseResult>() : null;
             if (driver != null && driver.State != BridgeCaseState.Unknown)
             {
