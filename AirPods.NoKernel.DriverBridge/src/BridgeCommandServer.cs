@@ -239,7 +239,7 @@ public sealed class BridgeCommandServer
         await writer.WriteLineAsync(json.AsMemory(), cancellationToken).ConfigureAwait(false);
         // Shutdown is signalled only after the reply is written, so the client receives its
         // confirmation before the host begins stopping.
-        if (response.Ok && request?.Command.Equals("shutdown", StringComparison.OrdinalIgnoreCase) == true)
+        if (response.Ok && request?.Command.Equals(BridgeCommands.Shutdown, StringComparison.OrdinalIgnoreCase) == true)
         {
             _shutdownRequested?.Invoke();
         }
@@ -264,12 +264,12 @@ public sealed class BridgeCommandServer
 
             // Shutdown is matched case-insensitively while every other command name is compared
             // ordinally and case-sensitively.
-            if (request.Command.Equals("shutdown", StringComparison.OrdinalIgnoreCase))
+            if (request.Command.Equals(BridgeCommands.Shutdown, StringComparison.OrdinalIgnoreCase))
             {
                 return BridgeCommandResponse.Success(request.RequestId, request.Command, new { ok = true });
             }
 
-            if (request.Command.Equals("hello", StringComparison.Ordinal))
+            if (request.Command.Equals(BridgeCommands.Hello, StringComparison.Ordinal))
             {
                 return await HelloAsync(request, cancellationToken).ConfigureAwait(false);
             }
@@ -330,7 +330,7 @@ public sealed class BridgeCommandServer
 
         switch (request.Command)
         {
-            case "getBattery":
+            case BridgeCommands.GetBattery:
                 if (!HasDetectedCapability(snapshot, NoKernelCapability.ExactBattery))
                 {
                     return CapabilityUnavailable(request, snapshot, NoKernelCapability.ExactBattery);
@@ -343,7 +343,7 @@ public sealed class BridgeCommandServer
                     return await DispatchAsync(request, result).ConfigureAwait(false);
                 }
 
-            case "getWearState":
+            case BridgeCommands.GetWearState:
                 if (!HasDetectedCapability(snapshot, NoKernelCapability.ExactWearDetection))
                 {
                     return CapabilityUnavailable(request, snapshot, NoKernelCapability.ExactWearDetection);
@@ -356,7 +356,7 @@ public sealed class BridgeCommandServer
                     return await DispatchAsync(request, result).ConfigureAwait(false);
                 }
 
-            case "getCaseState":
+            case BridgeCommands.GetCaseState:
                 if (!HasDetectedCapability(snapshot, NoKernelCapability.ExactCaseState))
                 {
                     return CapabilityUnavailable(request, snapshot, NoKernelCapability.ExactCaseState);
@@ -369,7 +369,7 @@ public sealed class BridgeCommandServer
                     return await DispatchAsync(request, result).ConfigureAwait(false);
                 }
 
-            case "getNoiseMode":
+            case BridgeCommands.GetNoiseMode:
                 if (!HasCapability(snapshot, NoKernelCapability.NoiseControl)
                     && !HasDetectedCapability(snapshot, NoKernelCapability.NoiseControl))
                 {
@@ -390,7 +390,7 @@ public sealed class BridgeCommandServer
                     return await DispatchAsync(request, result).ConfigureAwait(false);
                 }
 
-            case "setNoiseMode":
+            case BridgeCommands.SetNoiseMode:
                 if (!HasCapability(snapshot, NoKernelCapability.NoiseControl)
                     && !HasDetectedCapability(snapshot, NoKernelCapability.NoiseControl))
                 {
@@ -419,7 +419,7 @@ public sealed class BridgeCommandServer
                     return await DispatchAsync(request, result).ConfigureAwait(false);
                 }
 
-            case "getConversationAwareness":
+            case BridgeCommands.GetConversationAwareness:
                 if (!HasDetectedCapability(snapshot, NoKernelCapability.ConversationAwareness))
                 {
                     return CapabilityUnavailable(request, snapshot, NoKernelCapability.ConversationAwareness);
@@ -432,7 +432,7 @@ public sealed class BridgeCommandServer
                     return await DispatchAsync(request, result).ConfigureAwait(false);
                 }
 
-            case "setConversationAwareness":
+            case BridgeCommands.SetConversationAwareness:
                 if (!HasDetectedCapability(snapshot, NoKernelCapability.ConversationAwareness))
                 {
                     return CapabilityUnavailable(request, snapshot, NoKernelCapability.ConversationAwareness);
@@ -459,13 +459,13 @@ public sealed class BridgeCommandServer
 
             // Capabilities and status are answered from the snapshot alone, with no device round
             // trip.
-            case "getCapabilities":
+            case BridgeCommands.GetCapabilities:
                 return BridgeCommandResponse.Success(
                     request.RequestId,
                     request.Command,
                     new BridgeCapabilitiesResult(snapshot.Capabilities.ToArray()));
 
-            case "getStatus":
+            case BridgeCommands.GetStatus:
                 return BridgeCommandResponse.Success(
                     request.RequestId,
                     request.Command,
@@ -479,7 +479,7 @@ public sealed class BridgeCommandServer
 
             // Interfaces and readiness are passed to the backend with no capability check, so they
             // still answer when capabilities are not detected.
-            case "getAapInterfaces":
+            case BridgeCommands.GetAapInterfaces:
             {
                 var result = await _backend.GetAapInterfacesAsync(
                     request.SelectedDeviceId,
@@ -487,7 +487,7 @@ public sealed class BridgeCommandServer
                 return await DispatchAsync(request, result).ConfigureAwait(false);
             }
 
-            case "getReadiness":
+            case BridgeCommands.GetReadiness:
             {
                 var result = await _backend.GetReadinessAsync(
                     request.SelectedDeviceId,

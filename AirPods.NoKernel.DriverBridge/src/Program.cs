@@ -147,7 +147,7 @@ async Task RequestShutdownAsync()
     // The probe waits 750 ms and the send waits 1500 ms. If the shutdown command cannot be
     // delivered, the status file is cleared locally instead, and the result is still reported as
     // ok with command "clear".
-    var outcome = await new DriverBridgeCommandClient(new FileDriverBridgeProbe(statusPath), pipeName, TimeSpan.FromMilliseconds(750), TimeSpan.FromMilliseconds(1500)).SendAsync("shutdown", selectedDevice);
+    var outcome = await new DriverBridgeCommandClient(new FileDriverBridgeProbe(statusPath), pipeName, TimeSpan.FromMilliseconds(750), TimeSpan.FromMilliseconds(1500)).SendAsync(BridgeCommands.Shutdown, selectedDevice);
     if (outcome.Ok)
     {
         WriteJson(new { ok = true, command = "shutdown", sent = outcome.Sent, durationMs = outcome.DurationMs });
@@ -175,7 +175,7 @@ async Task ObserveWearAsync()
     var deadline = startedAt + timing;
     while (DateTimeOffset.UtcNow < deadline)
     {
-        var outcome = await client.SendAsync("getWearState", selectedDevice);
+        var outcome = await client.SendAsync(BridgeCommands.GetWearState, selectedDevice);
         // A result is read only on success. On failure the wear fields serialize as null while
         // ErrorKind still reports why.
         var wear = outcome.Ok ? outcome.Response.ReadResult<BridgeWearResult>() : null;

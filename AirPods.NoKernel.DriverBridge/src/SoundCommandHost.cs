@@ -146,7 +146,7 @@ public sealed class SoundCommandHost
     {
         switch (request.Command)
         {
-            case "sound.status":
+            case BridgeCommands.SoundStatus:
             {
                 // For status the endpoint is optional: an absent or empty id queries with null,
                 // but a present id must still be a valid render endpoint id.
@@ -164,7 +164,7 @@ public sealed class SoundCommandHost
                     cancellationToken).ConfigureAwait(false);
             }
 
-            case "sound.bind":
+            case BridgeCommands.SoundBind:
             {
                 if (!TryReadEndpointId(request, out var endpointId, out var invalid))
                 {
@@ -177,7 +177,7 @@ public sealed class SoundCommandHost
                     cancellationToken).ConfigureAwait(false);
             }
 
-            case "sound.apply":
+            case BridgeCommands.SoundApply:
             {
                 // Validation short-circuits in order, so only the first bad field is reported; the
                 // out variable invalid is reused across the checks.
@@ -195,7 +195,7 @@ public sealed class SoundCommandHost
                     .ConfigureAwait(false);
             }
 
-            case "sound.clearOverride":
+            case BridgeCommands.SoundClearOverride:
             {
                 if (!TryReadEndpointId(request, out var endpointId, out var invalid))
                 {
@@ -208,7 +208,7 @@ public sealed class SoundCommandHost
                     cancellationToken).ConfigureAwait(false);
             }
 
-            case "sound.bypass":
+            case BridgeCommands.SoundBypass:
             {
                 if (!TryReadEndpointId(request, out var endpointId, out var invalid)
                     || !TryReadBool(request, "bypass", required: true, out var bypass, out invalid))
@@ -222,7 +222,7 @@ public sealed class SoundCommandHost
                     cancellationToken).ConfigureAwait(false);
             }
 
-            case "sound.inspect":
+            case BridgeCommands.SoundInspect:
                 // Setup commands are not serialized by _effectsGate; each one validates the
                 // endpoint and availability itself in SetupAsync.
                 return await SetupAsync(
@@ -231,28 +231,28 @@ public sealed class SoundCommandHost
                     cancellationToken)
                     .ConfigureAwait(false);
 
-            case "sound.install":
+            case BridgeCommands.SoundInstall:
                 return await SetupAsync(
                     request,
                     (service, endpointId) => service.EnsureInstalledAsync(endpointId, cancellationToken),
                     cancellationToken)
                     .ConfigureAwait(false);
 
-            case "sound.repair":
+            case BridgeCommands.SoundRepair:
                 return await SetupAsync(
                     request,
                     (service, endpointId) => service.RepairAsync(endpointId, cancellationToken),
                     cancellationToken)
                     .ConfigureAwait(false);
 
-            case "sound.remove":
+            case BridgeCommands.SoundRemove:
                 return await SetupAsync(
                     request,
                     (service, endpointId) => service.RemoveAsync(endpointId, cancellationToken),
                     cancellationToken)
                     .ConfigureAwait(false);
 
-            case "sound.resume":
+            case BridgeCommands.SoundResume:
                 return await SetupAsync(
                     request,
                     (service, endpointId) => service.ResumePendingActivationAsync(endpointId, cancellationToken),
