@@ -262,16 +262,16 @@ public static class DriverPackageDiscovery
             // this on every call outside isolation.
             var result = runner.RunAsync(
                 "reg.exe",
-                "query \"HKLM\\SOFTWARE\\AirPodsControlCenter\\DriverBridge\" /v PackageRoot",
+                $"query \"HKLM\\{RegistryKeyPath}\" /v PackageRoot",
                 TimeSpan.FromSeconds(5)).GetAwaiter().GetResult();
             // Both output streams are searched, and the value group takes the rest of the line, so
             // paths with spaces survive; any REG_ type is accepted.
-            var m = System.Text.RegularExpressions.Regex.Match(
+            var match = System.Text.RegularExpressions.Regex.Match(
                 result.StandardOutput + "\n" + result.StandardError,
                 @"PackageRoot\s+REG_\w+\s+(.+)",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase |
                 System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-            return m.Success ? m.Groups[1].Value.Trim() : null;
+            return match.Success ? match.Groups[1].Value.Trim() : null;
         }
         catch (Exception ex) when (
             ex is UnauthorizedAccessException or
