@@ -144,10 +144,10 @@ public static class HeadphoneModelCatalog
         string? deviceId = null,
         string? modelTemplateId = null)
     {
-        var productId = ResolveAppleProductId(deviceId);
-        if (productId is not null)
+        var productTemplate = ResolveAppleProductId(deviceId);
+        if (productTemplate is not null)
         {
-            return productId;
+            return productTemplate;
         }
 
         // The name-only match is computed first because it is the yardstick for both the stored id
@@ -196,10 +196,10 @@ public static class HeadphoneModelCatalog
             return false;
         }
 
-        var productId = ResolveAppleProductId(deviceId);
+        var productTemplate = ResolveAppleProductId(deviceId);
         // A recognised hardware id is compared by artwork, not by exact template, so any template
         // with the same artwork passes.
-        if (productId is not null && productId.Artwork != template.Artwork)
+        if (productTemplate is not null && productTemplate.Artwork != template.Artwork)
         {
             return false;
         }
