@@ -79,14 +79,14 @@ public static class KtapCodec
     {
         configuration = null;
         // 44 is the smallest version 1 payload: 40-byte header plus footer with no bands.
-        if (payload.Length < 44 || payload.Length > MaximumPayloadLength ||
+        if (payload.Length < Version1HeaderLength + FooterLength || payload.Length > MaximumPayloadLength ||
             !payload[..4].SequenceEqual("KTAP"u8)) return false;
         var version = BinaryPrimitives.ReadUInt16LittleEndian(payload[4..]);
         var headerLength = BinaryPrimitives.ReadUInt16LittleEndian(payload[6..]);
         // The declared length and CRC are checked before any field is interpreted, so a truncated
         // or corrupted payload fails early.
         if (BinaryPrimitives.ReadUInt32LittleEndian(payload[8..]) != payload.Length ||
-            BinaryPrimitives.ReadUInt32LittleEndian(payload[^4..]) != Crc32.Compute(payload[..^4]))
+            BinaryPrimitives.ReadUInt32LittleEndian(payload[^FooterLength..]) != Crc32.Compute(payload[..^FooterLength]))
             return false;
         var isVersion2 = version == Version2 && headerLength == Version2HeaderLength;
         if (!(version == Version1 && headerLength == Version1HeaderLength) && !isVersion2) return false;
