@@ -127,7 +127,7 @@ public static class ConnectionLiveStateEvaluator
         var isCurrentOutput = defaultAudio;
 
         // A fresh radio problem reads as unavailable audio, never as a disconnect.
-        if (freshHome && state.Equals("Bluetooth unavailable", StringComparison.OrdinalIgnoreCase))
+        if (freshHome && state.Equals(ConnectionDoctorClassifier.BluetoothUnavailable, StringComparison.OrdinalIgnoreCase))
         {
             return new ConnectionLiveResult(
                 LiveConnectionUiState.AudioUnavailable,
@@ -150,7 +150,7 @@ public static class ConnectionLiveStateEvaluator
 
         // Rule order sets priority: Home's connected text beats the Bluetooth link, and both come
         // after audio evidence, so they can only yield ConnectedNoAudio.
-        if (freshHome && state.Equals("Connected to this PC", StringComparison.OrdinalIgnoreCase))
+        if (freshHome && state.Equals(ConnectionDoctorClassifier.ConnectedToThisPc, StringComparison.OrdinalIgnoreCase))
         {
             return new ConnectionLiveResult(
                 LiveConnectionUiState.ConnectedNoAudio,

@@ -216,7 +216,7 @@ public static class ModelTuneCatalog
         IReadOnlyList<ParametricEqBand> bands,
         double sampleRate = 48000)
     {
-        var model = RawDeviation(modelId, ancOn);
+        var deviationCurve = RawDeviation(modelId, ancOn);
         var preset = new EqPreset
         {
             Id = "rmse",
@@ -230,7 +230,7 @@ public static class ModelTuneCatalog
         foreach (var frequency in HarmanTarget.AnalysisFrequencies)
         {
             if (frequency >= sampleRate * 0.45) continue;
-            var rawDeviation = HarmanTarget.Interpolate(model, frequency);
+            var rawDeviation = HarmanTarget.Interpolate(deviationCurve, frequency);
             // Without bands the response is not computed and counts as 0 dB.
             var eqGain = bands.Count == 0
                 ? 0

@@ -22,7 +22,7 @@ internal sealed class OverviewConnectionTransitionTracker
         // null, counts as disconnected.
         var isConnected = string.Equals(
             homeState,
-            "Connected to this PC",
+            ConnectionDoctorClassifier.ConnectedToThisPc,
             StringComparison.OrdinalIgnoreCase);
 
         if (!_initialized)
