@@ -41,8 +41,8 @@ public sealed record SavedNoKernelDevice(
 
     public SavedNoKernelDevice Normalize()
     {
-        var d = this with { Id = Id.Trim(), Name = Name.Trim() };
-        d = d with
+        var normalized = this with { Id = Id.Trim(), Name = Name.Trim() };
+        normalized = normalized with
         {
             DetectionSensitivity = DetectionSensitivity.Trim().ToLowerInvariant() is "close" or "balanced" or "far" or "custom"
                 ? DetectionSensitivity.Trim().ToLowerInvariant()
@@ -50,8 +50,8 @@ public sealed record SavedNoKernelDevice(
         };
         // Thresholds outside 1..80 are pulled to the nearest bound, so 0 becomes 1 and 95 becomes
         // 80.
-        d = d with { LowBatteryThreshold = Math.Clamp(LowBatteryThreshold, 1, 80) };
-        d = d with
+        normalized = normalized with { LowBatteryThreshold = Math.Clamp(LowBatteryThreshold, 1, 80) };
+        normalized = normalized with
         {
             ReconnectBehavior = ReconnectBehavior.Trim().ToLowerInvariant() is "manual" or "assistant" or "auto_open_settings"
                 ? ReconnectBehavior.Trim().ToLowerInvariant()
@@ -59,7 +59,7 @@ public sealed record SavedNoKernelDevice(
         };
         // An unresolved template id is stored as empty rather than kept, so later lookups never
         // see an unknown id.
-        d = d with
+        normalized = normalized with
         {
             CustomImagePath = CustomImagePath.Trim(),
             Model = Model.Trim(),
@@ -68,6 +68,6 @@ public sealed record SavedNoKernelDevice(
                 ? PrivacySanitizer.StableIdentifier(identity)
                 : BleIdentityHint.Trim()
         };
-        return d;
+        return normalized;
     }
 }
