@@ -19,9 +19,9 @@ public sealed record SoundSettingsDocument
     public bool ModelTuneAncEnabled { get; init; } = true;
     public AudienceMode AudienceMode { get; init; } = AudienceMode.Listener;
     public bool? CrossfeedAutomatic { get; init; }
-    public double CrossfeedPercent { get; init; } = 8;
+    public double CrossfeedPercent { get; init; } = AudienceModeCatalog.DefaultCrossfeedPercent;
     public bool MidSideNarrowEnabled { get; init; }
-    public double SideAttenuationDb { get; init; } = 3;
+    public double SideAttenuationDb { get; init; } = AudienceModeCatalog.DefaultSideAttenuationDb;
     public bool NightEnabled { get; init; }
     public bool TruePeakLimiterEnabled { get; init; }
     public EqPreset[] CustomPresets { get; init; } = Array.Empty<EqPreset>();
@@ -51,10 +51,10 @@ public sealed record SoundSettingsDocument
             SchemaVersion = CurrentSchemaVersion,
             AudienceMode = AudienceModeCatalog.Normalize(AudienceMode),
             CrossfeedPercent = Math.Clamp(
-                double.IsFinite(CrossfeedPercent) ? CrossfeedPercent : 8.0,
+                double.IsFinite(CrossfeedPercent) ? CrossfeedPercent : AudienceModeCatalog.DefaultCrossfeedPercent,
                 0.0, 15.0),
             SideAttenuationDb = Math.Clamp(
-                double.IsFinite(SideAttenuationDb) ? SideAttenuationDb : 3.0,
+                double.IsFinite(SideAttenuationDb) ? SideAttenuationDb : AudienceModeCatalog.DefaultSideAttenuationDb,
                 0.0, 12.0),
             CustomPresets = normalizedCustomPresets,
             DeviceProfiles = (DeviceProfiles ?? Array.Empty<SoundDeviceProfile>())
