@@ -5,7 +5,6 @@ namespace AirPods.NoKernel.Audio;
 
 public sealed class AudioLinkRecoveryService
 {
-    private const int ActiveEndpointState = 1;
     private static readonly TimeSpan WakeDuration = TimeSpan.FromSeconds(20);
     private static readonly TimeSpan StableVerificationDelay = TimeSpan.FromSeconds(1);
     private static readonly TimeSpan EndpointPollDelay = TimeSpan.FromMilliseconds(500);
@@ -72,10 +71,10 @@ public sealed class AudioLinkRecoveryService
         // Selected means the default output is a strong, non-hands-free AirPods match, so a
         // hands-free default never counts as selected stereo.
         bool stereoOutputSelected = currentOutputIsStereo;
-        // Active needs both the candidate and the current default output in state 1. An inactive
+        // Active needs both the candidate and the current default output active. An inactive
         // default output therefore keeps the link from being Healthy.
-        bool stereoEndpointActive = stereoCandidate?.State == ActiveEndpointState
-            && currentOutput?.State == ActiveEndpointState;
+        bool stereoEndpointActive = stereoCandidate?.State == EndpointState.Active
+            && currentOutput?.State == EndpointState.Active;
         bool handsFreeActive = facts.HandsFreeActive || currentOutputIsHandsFree;
         bool micActive = facts.MicOrCallActive;
         string outputKind = currentOutputIsHandsFree
