@@ -13,7 +13,6 @@ internal static class AudioEffectsRegistry
     public const string EvnoTixContext = "{13C7B738-A50A-40BE-8D22-02F1598C957A}";
     public const string ModeEffectKey = "{d04e05a6-594b-4fb6-a80d-01af5eed7d1d},6";
     public const string EndpointEffectKey = "{d04e05a6-594b-4fb6-a80d-01af5eed7d1d},7";
-    public const string InstanceIdKey = "{78c34fc8-104a-4aca-9ea4-524d52996e57},256";
     public const string NotWindows = "Sound Enhancements are available only on Windows.";
 
     /// <summary>The endpoint's key under MMDevices, or null for an id that is not a render endpoint id.</summary>
@@ -39,7 +38,7 @@ public sealed class WindowsAudioEffectsEndpointInspector : IAudioEffectsEndpoint
         return new AudioEffectsEndpointAssociation(
             true,
             endpointId,
-            properties?.GetValue(AudioEffectsRegistry.InstanceIdKey) as string ?? "",
+            properties?.GetValue(AudioDeviceIdentityResolver.InstanceIdKey) as string ?? "",
             fx?.GetValue(AudioEffectsRegistry.EndpointEffectKey) as string ?? "",
             "")
         {
