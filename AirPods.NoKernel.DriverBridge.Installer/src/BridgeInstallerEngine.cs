@@ -395,8 +395,6 @@ public sealed class BridgeInstallerEngine
             // need cleanup and no registration restore is done.
             if (!driver.Ok)
             {
-                // Only the staged files are cleaned up here; the previous
-                // registration has not been replaced yet.
                 Report(progress, InstallerStage.RollingBack, "Restoring the previous installation", 78);
                 var rollback = await _platform.RollbackPackageAsync(staged, CancellationToken.None).ConfigureAwait(false);
                 return rollback.Ok
@@ -940,11 +938,6 @@ public sealed class BridgeInstallerEngine
         bool driverInstalledThisRun,
         CancellationToken cancellationToken)
     {
-        // A repair that reused the still-trusted current driver must not
-        // uninstall that driver when a later payload file or registration
-        // step fails. Only roll back the driver when this run actually
-        // installed it and no compatible previous registration that
-        // records a driver is restored.
         var rollback = await _platform.RollbackPackageAsync(staged, CancellationToken.None).ConfigureAwait(false);
         // The driver is uninstalled only when this run installed it and no compatible earlier
         // registration records a driver; a reused driver, or one a previous registration still
