@@ -249,8 +249,8 @@ public sealed partial class WindowsBridgeInstallerPlatform : IBridgeInstallerPla
     public async Task<InstalledDriverAssessment> AssessInstalledDriverAsync(BridgePackageLayout package, CancellationToken cancellationToken)
     {
         var installed = BridgePackageLayout.ResolveRoot(Paths.InstallRoot);
-        var matches = new[] { (package.DriverInf, installed.DriverInf), (package.DriverSys, installed.DriverSys), (package.DriverCatalog, installed.DriverCatalog) }
-            .All(pair => File.Exists(pair.Item2) && Hash(pair.Item1) == Hash(pair.Item2));
+        var matches = new (string Package, string Installed)[] { (package.DriverInf, installed.DriverInf), (package.DriverSys, installed.DriverSys), (package.DriverCatalog, installed.DriverCatalog) }
+            .All(pair => File.Exists(pair.Installed) && Hash(pair.Package) == Hash(pair.Installed));
         var published = await PublishedDriverNameAsync(cancellationToken).ConfigureAwait(false);
         var problems = await RunAsync("pnputil.exe", "/enum-devices /problem /class Bluetooth /drivers", cancellationToken).ConfigureAwait(false);
         var healthy = published is not null && !problems.Output.Contains(published, StringComparison.OrdinalIgnoreCase);
