@@ -48,7 +48,7 @@ public sealed record ElevatedScriptResult(
     DateTimeOffset CompletedAtUtc);
 
 /// <summary>
-/// Full production snapshot for the advanced driver setup route.
+/// Full snapshot for the advanced driver setup route.
 /// </summary>
 public sealed record AdvancedDriverSetupSnapshot(
     AdvancedDriverSetupState State,
