@@ -39,7 +39,6 @@ public static class AapBridgeIoctl
     public const uint SetNoiseMode = 0x8000E008;
     public const uint SetTransportConfig = 0x8000E018;
     public const uint ReadFrame = 0x8000E01C;
-    public const uint GetBatteryStatus = AapBridgeBatteryConstants.IoctlGetBatteryStatus;
 }
 
 /// <summary>
@@ -98,7 +97,7 @@ public sealed class DefaultNativeInterop : INativeInterop
     }
 
     public bool GetBatteryStatus(SafeFileHandle handle, ref AapBridgeBatteryStatus status, out int lastError, out uint bytesReturned) =>
-        Exchange(handle, AapBridgeIoctl.GetBatteryStatus, status, ref status, out lastError, out bytesReturned);
+        Exchange(handle, AapBridgeBatteryConstants.IoctlGetBatteryStatus, status, ref status, out lastError, out bytesReturned);
 
     public bool ReadFrame(SafeFileHandle handle, ref AapBridgeReadFrame frame, out int lastError) =>
         Exchange(handle, AapBridgeIoctl.ReadFrame, frame, ref frame, out lastError, out _);
